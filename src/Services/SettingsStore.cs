@@ -218,6 +218,8 @@ namespace AccessibleGameControls.Services;
             try { if (cfg.Buttons != null) foreach (var b in cfg.Buttons) Add(b?.ImageFile); } catch { }
             try { Add(cfg.LeftJoystick?.PuckImageFile); } catch { }
             try { Add(cfg.RightJoystick?.PuckImageFile); } catch { }
+            try { Add(cfg.LeftJoystick?.ImageFile); } catch { }
+            try { Add(cfg.RightJoystick?.ImageFile); } catch { }
             try { Add(cfg.DPad?.ImageFile); } catch { }
 
             return names;
@@ -301,6 +303,8 @@ namespace AccessibleGameControls.Services;
                     try { if (settings.Buttons != null) foreach (var b in settings.Buttons) if (b != null) b.ImageFile = Map(b.ImageFile, renames); } catch { }
                     try { if (settings.LeftJoystick  != null) settings.LeftJoystick.PuckImageFile  = Map(settings.LeftJoystick.PuckImageFile,  renames); } catch { }
                     try { if (settings.RightJoystick != null) settings.RightJoystick.PuckImageFile = Map(settings.RightJoystick.PuckImageFile, renames); } catch { }
+                    try { if (settings.LeftJoystick  != null) settings.LeftJoystick.ImageFile  = Map(settings.LeftJoystick.ImageFile,  renames); } catch { }
+                    try { if (settings.RightJoystick != null) settings.RightJoystick.ImageFile = Map(settings.RightJoystick.ImageFile, renames); } catch { }
                     try { if (settings.DPad          != null) settings.DPad.ImageFile                 = Map(settings.DPad.ImageFile,                 renames); } catch { }
 
                     json = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });

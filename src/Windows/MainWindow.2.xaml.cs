@@ -7,6 +7,7 @@ using AccessibleGameControls.Services;
 using Microsoft.Win32;
 using System.Text.Json;
 using WinForms = System.Windows.Forms;
+using Settings = AccessibleGameControls.Services.LicenseService.LicenseLocal;
 
 namespace AccessibleGameControls.Windows
 {
