@@ -174,6 +174,24 @@ public partial class DPadControl : UserControl
         }
     }
 
+    private VirtualButtonControl[] DirectionButtons => new[] { BtnUp, BtnDown, BtnLeft, BtnRight, BtnUpLeft, BtnUpRight, BtnDownLeft, BtnDownRight };
+
+    /// <summary>Maintain, turbo and rate for the eight buttons; turning Maintain off releases a latched direction.</summary>
+    public void ApplyMaintainTurbo(bool maintain, bool turboEnabled, double turboHz)
+    {
+        foreach (var b in DirectionButtons)
+        {
+            b.Maintain = maintain; b.TurboEnabled = turboEnabled; b.TurboHz = (int)turboHz;
+            if (!maintain) b.ForceRelease();
+        }
+    }
+
+    /// <summary>Releases whatever the eight buttons hold.</summary>
+    public void ForceRelease()
+    {
+        foreach (var b in DirectionButtons) b.ForceRelease();
+    }
+
     // Show/hide the diagonal buttons according to the mode: "8" -> Visible, "4" -> Collapsed
     public void SetDirectionsMode(string mode)
     {

@@ -883,6 +883,8 @@ namespace AccessibleGameControls.Controls
             _draggingPuckRight = false;
             ResetPuckDwellState(releaseOutputs: false);
             _puckClickGrabbed = false;
+            StopDwell();
+            ReleaseAllZoneKeys();
 
             KeyboardSimulator.KeyUp(VK_Up);
             KeyboardSimulator.KeyUp(VK_Down);
@@ -944,7 +946,8 @@ namespace AccessibleGameControls.Controls
                 // would otherwise leave keys held or the stick deflected. ForceRelease clears
                 // every output on both sides.
                 this.LostMouseCapture += (_, __) => { try { ForceRelease(); } catch { } };
-                this.MouseLeave += (_, __) => { try { ForceRelease(); } catch { } };
+                // A direction held by zone lock mode stays held until the centre is clicked.
+                this.MouseLeave += (_, __) => { if (_directionLocked) return; try { ForceRelease(); } catch { } };
             }
             catch { }
 

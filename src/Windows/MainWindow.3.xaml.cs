@@ -624,9 +624,9 @@ public partial class MainWindow : Window
 
     private void BtnHideOverlay_Click(object sender, RoutedEventArgs e)
     {
-        // Held buttons are released before hiding, so no input stays pressed while the overlay is
-        // hidden.
-        _overlay?.ForceReleaseAllButtons();
+        // Everything the overlay holds is released before hiding, so no input stays pressed while
+        // the overlay is hidden.
+        _overlay?.ForceReleaseAll();
         _overlay?.Hide();
     }
 

@@ -403,8 +403,8 @@ public partial class MainWindow
             try { var (dl, dt) = _overlay.GetDPadPosition(); _cfg.DPad.Left = dl; _cfg.DPad.Top = dt; } catch { }
             // Each field has its own try, so one failing read does not stop the remaining fields
             // from being copied.
-            try { _cfg.DPad.Size = _overlay.DPad.Width; } catch { }
-            try { _cfg.DPad.Opacity = _overlay.DPad.Opacity; } catch { }
+            try { _cfg.DPad.Size = _overlay.DPad.OverlaySize; } catch { }
+            try { _cfg.DPad.Opacity = _overlay.DPad.OverlayOpacity; } catch { }
             try { _cfg.DPad.Visible = _overlay.DPad.Visibility == Visibility.Visible; } catch { }
             // Force sync DPad locked state from overlay before save
             try { _cfg.DPad.Locked = _overlay.DPad.IsLocked; } catch { }

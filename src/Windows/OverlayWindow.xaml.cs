@@ -73,12 +73,10 @@ namespace AccessibleGameControls.Windows
             _dpadDirectionMode = mode ?? "4";
             try { if (DPad != null) DPad.SetDirectionsMode(_dpadDirectionMode); } catch { }
         }
-        /// <summary>
-        /// These values are only stored here and are not pushed to the control.
-        /// </summary>
         public void ApplyDPadMaintainTurbo(bool maintain, bool turboEnabled, double turboHz)
         {
             _dpadMaintain = maintain; _dpadTurbo = turboEnabled; _dpadTurboHz = turboHz;
+            try { if (DPad != null) DPad.ApplyMaintainTurbo(maintain, turboEnabled, turboHz); } catch { }
         }
         public void ApplyDPadDwell(bool dwellMode, double dwellDelay)
         {
@@ -105,8 +103,15 @@ namespace AccessibleGameControls.Windows
                 try { UpdateHitTesting(); } catch { }
             }
         }
-        public void RefreshJoystickGlyphs() { }
-        public void SetJoystickGlyphVisible(string target, bool visible) { }
+        public void RefreshJoystickGlyphs()
+        {
+            foreach (var js in new[] { LeftJoystick, RightJoystick, SingleJoystick }) js?.UpdatePuckGlyph();
+        }
+        public void SetJoystickGlyphVisible(string target, bool visible)
+        {
+            if (TargetsLeft(target)) LeftJoystick.ShowGlyph = visible;
+            if (TargetsRight(target)) RightJoystick.ShowGlyph = visible;
+        }
         public void SetShowButtonNumbers(bool show)
         {
             try { foreach (var b in AllButtons()) b.ShowIndex = show; } catch { }
@@ -251,6 +256,7 @@ namespace AccessibleGameControls.Windows
         public OverlayWindow()
         {
             InitializeComponent();
+            SyncButtonIndices();
             // Re-clamps every control when monitors are added, removed or resized, so no control
             // is left off-screen. This handler is never detached.
             try { SystemEvents.DisplaySettingsChanged += (_, __) => { ClampAllElements(); }; }
@@ -458,6 +464,7 @@ namespace AccessibleGameControls.Windows
 
                 i++;
                 b.Tag = i;
+                b.BtnIndex.Text = $"B{i}";
 
             }
         }
@@ -631,19 +638,8 @@ namespace AccessibleGameControls.Windows
                     }
                 }
 
-                {
-                    var list = new System.Collections.Generic.List<VirtualButtonControl>();
-                    foreach (var child in RootCanvas.Children)
-                    {
-                        if (child is VirtualButtonControl vb) list.Add(vb);
-                    }
-
-                    // After a resize, Tags are reassigned by Name order, not child order. Buttons
-                    // created here share the same Name, so ties keep an order the sort does not
-                    // guarantee.
-                    list.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.Ordinal));
-                    for (int i = 0; i < list.Count; i++) list[i].Tag = i + 1;
-                }
+                // After a resize, Tags follow child order again, as every other index lookup does.
+                SyncButtonIndices();
 
             }
         }
@@ -715,7 +711,7 @@ namespace AccessibleGameControls.Windows
 
         /// <summary>
         /// Selects the button by child order with no lower clamp, so index 0 or below matches
-        /// nothing. Turning Maintain off stops any running turbo, so no key is left repeating.
+        /// nothing. Turning Maintain off releases the button, so no key is left latched or repeating.
         /// </summary>
         public void ApplyButtonFunction(int index, bool maintain, bool turbo, int hz)
         {
@@ -730,7 +726,7 @@ namespace AccessibleGameControls.Windows
                     b.Maintain = maintain;
                     b.TurboEnabled = turbo;
                     b.TurboHz = hz;
-                    if (!b.Maintain) b.StopTurbo();
+                    if (!b.Maintain) b.ForceRelease();
                     return;
                 }
 
@@ -747,6 +743,7 @@ namespace AccessibleGameControls.Windows
                 b.ForceRelease();
 
             }
+            try { DPad?.ForceRelease(); } catch { }
 
         }
 
@@ -893,7 +890,9 @@ namespace AccessibleGameControls.Windows
             if (fe.Opacity < 0.2) fe.Opacity = 0.2;
             if (fe.Opacity > 1.0) fe.Opacity = 1.0;
 
-            var bounds = GetVirtualBoundsDips();
+            // The canvas starts at the virtual screen's corner, so the bounds are taken relative to it.
+            var abs = GetVirtualBoundsDips();
+            var bounds = (left: 0.0, top: 0.0, right: abs.right - abs.left, bottom: abs.bottom - abs.top);
 
             double left = Canvas.GetLeft(fe);
             double top = Canvas.GetTop(fe);
@@ -1075,6 +1074,7 @@ namespace AccessibleGameControls.Windows
             {
 
                 foreach (var b in AllButtons()) b.ForceRelease();
+                DPad?.ForceRelease();
 
             }
             catch (Exception ex) { Logger.Error(ex, LocalizationService.Get("Msg.Unhandled")); }
