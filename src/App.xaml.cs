@@ -66,7 +66,7 @@ public partial class App : Application
             // Every callback catches its own exceptions, so a tray click made while the main
             // window is missing or closing never reaches the global crash handlers.
             _tray = new TrayService(
-                showWindow: () =>
+                showOptions: () =>
                 {
                     try
                     {
@@ -80,7 +80,7 @@ public partial class App : Application
                     }
                     catch { }
                 },
-                toggleOverlays: () =>
+                highlightAll: () =>
                 {
                     try
                     {
@@ -88,8 +88,8 @@ public partial class App : Application
                     }
                     catch { }
                 },
-                exitApp: () => { try { Current?.Shutdown(); } catch { } },
-                setLanguage: lang =>
+                quit: () => { try { Current?.Shutdown(); } catch { } },
+                changeLanguage: lang =>
                 {
                     try { (Current?.MainWindow as MainWindow)?.SetLanguageExternally(lang); } catch { }
                 },
@@ -162,7 +162,7 @@ public partial class App : Application
 
         try
         {
-            ThemeService.Apply(_settings.Theme, immediate: true);
+            ThemeService.Apply(_settings.Theme, forceReload: true);
         }
         catch (Exception ex)
         {
@@ -171,9 +171,9 @@ public partial class App : Application
 
         try
         {
-            // The mouse blocker runs only when both the aggressive option and the
+            // Aggressive blocking is on only when both the aggressive option and the
             // block-over-overlay option are on.
-            MouseBlocker.SetEnabled(_settings.AggressiveBlockClicks && _settings.BlockClicksOverOverlay);
+            MouseInterceptor.SetAggressive(_settings.AggressiveBlockClicks && _settings.BlockClicksOverOverlay);
         }
         catch (Exception ex)
         {
@@ -203,9 +203,9 @@ public partial class App : Application
         }
         try
         {
-            // The mouse blocker is turned off before exit so that clicks do not stay blocked once
+            // The mouse hook is removed before exit so that clicks do not stay blocked once
             // the app is gone.
-            MouseBlocker.SetEnabled(false);
+            MouseInterceptor.Uninstall();
         }
         catch (Exception ex)
         {

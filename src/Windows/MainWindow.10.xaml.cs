@@ -8,7 +8,7 @@ namespace AccessibleGameControls.Windows
 {
     public partial class MainWindow : Window
     {
-        internal static string NormalizeColorName(string s)
+        internal static string NormalizeThemeKey(string s)
         {
             // Null, empty or whitespace input is returned unchanged, not trimmed, so callers may
             // still receive null.
@@ -31,9 +31,9 @@ namespace AccessibleGameControls.Windows
             return s;
         }
 
-        internal static string Localize(string key) => LocalizationService.Get(key);
+        internal static string LocalizedKeyLabel(string key) => LocalizationService.Get(key);
 
-        private void ApplyModuleTab(System.Windows.Controls.TabItem? tab, string moduleCode)
+        private void SetTabNoLock(System.Windows.Controls.TabItem? tab, string moduleCode)
         {
             if (tab is null) return;
             bool ok = LicenseHasModule(moduleCode);
@@ -106,6 +106,28 @@ namespace AccessibleGameControls.Windows
         }
 
 
+
+        /// <summary>The text of a box, trimmed, or the placeholder when the box is blank.</summary>
+        private static string FmtOrPH(string? text, string placeholder)
+            => string.IsNullOrWhiteSpace(text) ? placeholder : text.Trim();
+
+        /// <summary>
+        /// Writes the four directions of map into one side's config, keeping that side's dead
+        /// zone, sensitivity and diagonals.
+        /// </summary>
+        private static void WriteForSide(JoystickConfig side, JoystickMapping map)
+        {
+            var old = side.Mapping ?? new JoystickMapping();
+            var a = new MappingState
+            {
+                map = new JoystickMapping
+                {
+                    Up = map.Up, Down = map.Down, Left = map.Left, Right = map.Right,
+                    Deadzone = old.Deadzone, Sensitivity = old.Sensitivity, AllowDiagonals = old.AllowDiagonals
+                }
+            };
+            ApplyMapping(side, ref a);
+        }
 
         private static void ApplyMapping(JoystickConfig j, ref MainWindow.MappingState a)
         {

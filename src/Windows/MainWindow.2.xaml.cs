@@ -22,6 +22,7 @@ namespace AccessibleGameControls.Windows
         public MainWindow()
         {
             InitializeComponent();
+            BuildLayout();
             try
             {
                 // Peupler la liste des langues
@@ -298,6 +299,9 @@ namespace AccessibleGameControls.Windows
                 // Any unknown or missing mode falls back to index 0, which is "Compat".
                 int idx = _cfg.InjectionMode == "Scancode" ? 1 : (_cfg.InjectionMode == "Legacy" ? 2 : 0);
                 CmbInjectionMode.SelectedIndex = idx;
+                // An unknown mode parses as the default, Compat.
+                Enum.TryParse(_cfg.InjectionMode, out InjectionMode savedMode);
+                KeyboardSimulator.Mode = savedMode;
                 CmbInjectionMode.SelectionChanged += (_, __) =>
                 {
                     // Index mapping must stay in step with the initial selection above: 0 is
@@ -306,6 +310,8 @@ namespace AccessibleGameControls.Windows
                     SettingsStore.SaveDebounced(_cfg);
                     // Libérer tout appui en cours pour éviter un relâchement sur le mauvais canal
                     KeyboardSimulator.ReleaseAll();
+                    Enum.TryParse(_cfg.InjectionMode, out InjectionMode mode);
+                    KeyboardSimulator.Mode = mode;
                 };
             }
 
@@ -490,6 +496,33 @@ namespace AccessibleGameControls.Windows
             }
             catch { }
 
+            // The window's controls show the saved settings before any handler writes them back.
+            try { RestoreSavedSettingsToUI(); } catch (Exception ex) { Logger.Error(ex, "MainWindow handler failed"); }
+        }
+
+        private void RestoreSavedSettingsToUI()
+        {
+            ApplySettingsToUI();
+            ReloadSelectedButtonUI();
+            InitJoystickSlidersFromConfig();
+            RestoreZoneModeUI();
+            RestoreSingleJoystickProfileUI();
+            if (ChkSingleJoystick != null) ChkSingleJoystick.IsChecked = _cfg.SingleJoystickMode;
+            SelectByTag(CmbJoystickTarget, _cfg.JoystickTarget);
+            // The saved mapping fills the direction boxes; choosing the profile here must not
+            // rewrite it from the boxes.
+            CmbJoyProfile.SelectionChanged -= CmbJoyProfile_SelectionChanged;
+            SelectByTag(CmbJoyProfile, _cfg.JoystickProfile);
+            CmbJoyProfile.SelectionChanged += CmbJoyProfile_SelectionChanged;
+            var map = _cfg.LeftJoystick.Mapping;
+            TxtJoyUp.Text = map.Up; TxtJoyDown.Text = map.Down; TxtJoyLeft.Text = map.Left; TxtJoyRight.Text = map.Right;
+        }
+
+        private static void SelectByTag(ComboBox combo, string? tag)
+        {
+            foreach (var item in combo.Items)
+                if (item is ComboBoxItem cbi && string.Equals(cbi.Tag as string, tag, StringComparison.OrdinalIgnoreCase))
+                { cbi.IsSelected = true; return; }
         }
         private void UpdateLicenseUI()
         {

@@ -215,6 +215,7 @@ public partial class MainWindow : Window
                 SldJoyDead.Value = Math.Clamp(mapL.Deadzone * 100.0, 0, 60);
             if (SldJoySens != null && mapL != null)
                 SldJoySens.Value = Math.Clamp(mapL.Sensitivity, 0.5, 2.0);
+            if (ChkJoyDiag != null && mapL != null) ChkJoyDiag.IsChecked = mapL.AllowDiagonals;
             if (LblJoySize != null && SldJoySize != null) LblJoySize.Text = $"{(int)SldJoySize.Value} px";
             // Opacity 0.65 is shown as "65 %"; the cast truncates, so 0.659 also shows 65.
             if (LblJoyOpacity != null && SldJoyOpacity != null) LblJoyOpacity.Text = $"{(int)(SldJoyOpacity.Value * 100)} %";
@@ -261,6 +262,18 @@ public partial class MainWindow : Window
             Services.SettingsStore.SaveDebounced(_cfg);
         }
         catch { }
+    }
+
+    private void ChkJoyDiag_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_suspendOverlayUpdates) return;
+        // Like the dead zone and sensitivity, diagonals are one setting for both joysticks.
+        bool diag = ChkJoyDiag.IsChecked == true;
+        _cfg.LeftJoystick.Mapping.AllowDiagonals = diag;
+        _cfg.RightJoystick.Mapping.AllowDiagonals = diag;
+        EnsureOverlayExists();
+        try { _overlay?.ApplyJoystickMapping("Left", _cfg.LeftJoystick.Mapping); _overlay?.ApplyJoystickMapping("Right", _cfg.RightJoystick.Mapping); } catch { }
+        Services.SettingsStore.SaveDebounced(_cfg);
     }
 
     // Apply the joystick size/opacity/target/lock to the overlay immediately
@@ -615,6 +628,10 @@ public partial class MainWindow : Window
         // Rattrapage: apply every setting to the overlay.
         ApplySettingsToOverlay();
         HookOverlayEvents();
+        // The saved click blocking needs the shown window's handle.
+        _overlay.SetBlockClicksEnabled(_cfg.BlockClicksOverOverlay);
+        _overlay.SetAggressiveBlock(_cfg.AggressiveBlockClicks);
+        _overlay.SetShowButtonNumbers(_cfg.ShowButtonNumbers);
         // Apply license gating for allowed modules when showing overlay
         ApplyLicenseOverlayVisibility();
         // Setting the toggle can fire its handler, which may run ApplyButtonChanges after the

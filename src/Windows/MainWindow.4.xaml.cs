@@ -224,7 +224,7 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
         private string ComposeMapChord(string baseKey)
             => ComposeChord(baseKey, ChkMapCtrl?.IsChecked == true, ChkMapAlt?.IsChecked == true, ChkMapShift?.IsChecked == true, ChkMapWin?.IsChecked == true);
         private string ComposeMapChordRight(string baseKey)
-            => ComposeMapChord(baseKey);
+            => ComposeChord(baseKey, ChkMapCtrlRight?.IsChecked == true, ChkMapAltRight?.IsChecked == true, ChkMapShiftRight?.IsChecked == true, ChkMapWinRight?.IsChecked == true);
 private string ComposeMacroChord(string baseKey)
             => ComposeChord(baseKey, ChkMacroCtrl?.IsChecked == true, ChkMacroAlt?.IsChecked == true, ChkMacroShift?.IsChecked == true, ChkMacroWin?.IsChecked == true);
 

@@ -530,7 +530,7 @@ namespace AccessibleGameControls.Windows
             {
                 // With no selection or no tag, the fields are filled as the "Custom" profile.
                 var sel = (CmbSingleLeftProfile?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Custom";
-                FillSingleJoystickFields(sel, isLeftProfile: true);
+                FillSingleJoystickFields(sel, isLeft: true);
             }
             catch { }
         }
@@ -540,7 +540,7 @@ namespace AccessibleGameControls.Windows
             try
             {
                 var sel = (CmbSingleRightProfile?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Custom";
-                FillSingleJoystickFields(sel, isLeftProfile: false);
+                FillSingleJoystickFields(sel, isLeft: false);
             }
             catch { }
         }

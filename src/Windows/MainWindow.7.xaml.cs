@@ -11,8 +11,6 @@ using System.Windows.Threading;
 using System.Text.Json;
 using AccessibleGameControls.Services;
 using System.Linq;
-using AccessibleGameControls.Services.AI;
-using DropDirection = AccessibleGameControls.Controls.JoystickControl.DropDirection;
 
 namespace AccessibleGameControls.Windows;
 
@@ -107,8 +105,8 @@ public partial class MainWindow
                 _cfg.SingleJoystickRightUp ?? "W", _cfg.SingleJoystickRightDown ?? "S", _cfg.SingleJoystickRightLeft ?? "A", _cfg.SingleJoystickRightRight ?? "D");
 
             // TAILLE / OPACITÉ / VERROU / POSITION DU JOYSTICK UNIQUE
-            _overlay.SetSingleJoystickSize(_cfg.LeftJoystick.Size); _overlay.SetSingleJoystickOpacity(_cfg.LeftJoystick.Opacity);
-            _overlay.SetSingleJoystickLock(_cfg.LeftJoystick.Locked);
+            _overlay.SetSingleJoystickSize(_cfg.LeftJoystick.Size); _overlay.SetSingleJoystickOpacity(_cfg.SingleJoystick.Opacity);
+            _overlay.SetSingleJoystickLock(_cfg.SingleJoystick.Locked);
             _overlay.SetSingleJoystickPosition(_cfg.SingleJoystick.Left, _cfg.SingleJoystick.Top);
         }
         else
@@ -155,8 +153,8 @@ public partial class MainWindow
                     _cfg.SingleJoystickLeftUp ?? "Up", _cfg.SingleJoystickLeftDown ?? "Down", _cfg.SingleJoystickLeftLeft ?? "Left", _cfg.SingleJoystickLeftRight ?? "Right");
                 _overlay.ApplySingleJoystickRightKeysByName(
                     _cfg.SingleJoystickRightUp ?? "W", _cfg.SingleJoystickRightDown ?? "S", _cfg.SingleJoystickRightLeft ?? "A", _cfg.SingleJoystickRightRight ?? "D");
-                _overlay.SetSingleJoystickSize(_cfg.LeftJoystick.Size); _overlay.SetSingleJoystickOpacity(_cfg.LeftJoystick.Opacity);
-                _overlay.SetSingleJoystickLock(_cfg.LeftJoystick.Locked);
+                _overlay.SetSingleJoystickSize(_cfg.LeftJoystick.Size); _overlay.SetSingleJoystickOpacity(_cfg.SingleJoystick.Opacity);
+                _overlay.SetSingleJoystickLock(_cfg.SingleJoystick.Locked);
                 _overlay.SetSingleJoystickPosition(_cfg.SingleJoystick.Left, _cfg.SingleJoystick.Top);
                 // Restore joystick deadzone and sensitivity from LeftJoystick mapping if available
                 try
@@ -227,6 +225,10 @@ public partial class MainWindow
         };
         _overlay.RightJoystick.PositionChanged += (_, __) => {
             var (l, t) = _overlay.RightJoystick.GetPosition(); _cfg.RightJoystick.Left = l; _cfg.RightJoystick.Top = t;
+            SettingsStore.Save(_cfg);
+        };
+        _overlay.SingleJoystick.PositionChanged += (_, __) => {
+            var (l, t) = _overlay.GetSingleJoystickPosition(); _cfg.SingleJoystick.Left = l; _cfg.SingleJoystick.Top = t;
             SettingsStore.Save(_cfg);
         };
         _overlay.HookDPadPositionChanged(new EventHandler((_, __) => {

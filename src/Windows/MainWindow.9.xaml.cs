@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Media;
 using System.Windows.Shapes;
 
 namespace AccessibleGameControls.Windows;
@@ -254,21 +255,22 @@ public partial class MainWindow : Window
         // The title and the caption buttons share the banner's single cell. They do not collide
         // only because the title is left-aligned by default and the caption panel is
         // right-aligned.
-        TxtWindowTitle = Add(BannerHeader, new TextBlock { VerticalAlignment = VerticalAlignment.Center });
+        TxtWindowTitle = Label(Add(BannerHeader, new TextBlock { VerticalAlignment = VerticalAlignment.Center }), "App.Name");
+        SetResourceReference(TitleProperty, "App.Name");
         var caption = Add(BannerHeader, new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right });
-        BtnMin = Add(caption, new Button());
+        BtnMin = Label(Add(caption, new Button()), "Ui.BtnMin");
         BtnMin.Click += BtnMin_Click;
-        BtnMax = Add(caption, new Button());
+        BtnMax = Label(Add(caption, new Button()), "Ui.BtnMax");
         BtnMax.Click += BtnMax_Click;
-        BtnClose = Add(caption, new Button());
+        BtnClose = Label(Add(caption, new Button()), "Ui.BtnClose");
         BtnClose.Click += BtnClose_Click;
 
         // Barre overlay
         var overlayBar = Add(RootChromeGrid, new StackPanel { Orientation = Orientation.Horizontal });
         Grid.SetRow(overlayBar, 1);
-        BtnShowOverlay = Add(overlayBar, new Button());
+        BtnShowOverlay = Label(Add(overlayBar, new Button()), "Ui.BtnShowOverlay");
         BtnShowOverlay.Click += BtnShowOverlay_Click;
-        BtnHideOverlay = Add(overlayBar, new Button());
+        BtnHideOverlay = Label(Add(overlayBar, new Button()), "Ui.BtnHideOverlay");
         BtnHideOverlay.Click += BtnHideOverlay_Click;
         TxtLicense = Add(overlayBar, new TextBlock { VerticalAlignment = VerticalAlignment.Center });
 
@@ -294,25 +296,25 @@ public partial class MainWindow : Window
 
     private void BuildGeneralTab()
     {
-        TabGeneral = new TabItem();
+        TabGeneral = Label(new TabItem(), "Ui.TabGeneral");
         var page = Page(Tabs, TabGeneral);
 
         CmbLanguage = Add(page, new ComboBox());
         CmbLanguage.SelectionChanged += CmbLanguage_SelectionChanged;
-        ChkAutostart = Add(page, new CheckBox());
-        CmbTheme = Add(page, new ComboBox());
-        PastillePanicRelease = Add(page, new ToggleButton());
-        BtnPanicRelease = Add(page, new Button());
+        ChkAutostart = Label(Add(page, new CheckBox()), "Ui.ChkAutostart");
+        CmbTheme = Items(Add(page, new ComboBox()), "Ui.Theme.", "Light", "Dark", "Green", "Pink", "Purple", "Orange", "Blue", "Red");
+        PastillePanicRelease = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        BtnPanicRelease = Label(Add(page, new Button()), "Ui.BtnPanicRelease");
         BtnPanicRelease.Click += BtnPanicRelease_Click;
 
         // Licence
         var license = new StackPanel();
         // The licence panel is built first and set as the Expander's content. It is not added
         // through Add because an Expander holds content, not children.
-        ExpLicense = Add(page, new Expander { Content = license });
+        ExpLicense = Label(Add(page, new Expander { Content = license }), "Ui.ExpLicense");
         TxtLicenseKey = Add(license, new TextBox());
         TxtLicenseKeyMasked = Add(license, new TextBlock());
-        BtnToggleKeyVisibility = Add(license, new ToggleButton());
+        BtnToggleKeyVisibility = Label(Add(license, new ToggleButton()), "Ui.BtnToggleKeyVisibility");
         // Checked and Unchecked share one handler, so the key's visible or masked state is
         // recomputed on both transitions rather than only on one.
         BtnToggleKeyVisibility.Checked += BtnToggleKeyVisibility_Changed;
@@ -323,43 +325,45 @@ public partial class MainWindow : Window
         TxtPCUsage = Add(license, new TextBlock());
 
         // Avancé
-        TogGeneralAdvanced = Add(page, new ToggleButton());
-        CmbInjectionMode = Add(page, new ComboBox());
-        CbBlockClicks = Add(page, new CheckBox());
-        CbAggressiveBlock = Add(page, new CheckBox());
+        TogGeneralAdvanced = Label(Add(page, new ToggleButton()), "Ui.TogGeneralAdvanced");
+        CmbInjectionMode = Items(Add(page, new ComboBox()), "Ui.Injection.", "Compat", "Scancode", "Legacy");
+        CbBlockClicks = Label(Add(page, new CheckBox()), "Ui.CbBlockClicks");
+        CbAggressiveBlock = Label(Add(page, new CheckBox()), "Ui.CbAggressiveBlock");
         // The quit button sits at the end of the General page, after the advanced options.
         Action(page, Quit_Click);
     }
 
     private void BuildJoysticksTab()
     {
-        TabJoysticks = new TabItem();
+        TabJoysticks = Label(new TabItem(), "Ui.TabJoysticks");
         var page = Page(Tabs, TabJoysticks);
 
-        CmbJoystickTarget = Add(page, new ComboBox());
+        CmbJoystickTarget = Items(Add(page, new ComboBox()), "Ui.Target.", "Left", "Right", "Both");
         // A plain button and a ToggleButton are both created for joystick visibility. Only the
         // plain button's click is wired here.
-        TogJoyVisible_Btn = Add(page, new Button());
+        TogJoyVisible_Btn = Label(Add(page, new Button()), "Ui.TogJoyVisible_Btn");
         TogJoyVisible_Btn.Click += TogJoyVisible_BtnClick;
-        TogJoyVisible = Add(page, new ToggleButton());
+        TogJoyVisible = Label(Add(page, new ToggleButton()), "Ui.TogJoyVisible");
         Action(page, RecenterJoy_Click);
 
-        PastilleJoySize = Add(page, new ToggleButton());
-        SldJoySize = Add(page, new Slider());
+        PastilleJoySize = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldJoySize = Add(page, new Slider { Minimum = 80, Maximum = 320 });
         LblJoySize = Add(page, new TextBlock());
-        PastilleJoyOpacity = Add(page, new ToggleButton());
-        SldJoyOpacity = Add(page, new Slider());
+        PastilleJoyOpacity = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldJoyOpacity = Add(page, new Slider { Minimum = 0.2, Maximum = 1 });
         LblJoyOpacity = Add(page, new TextBlock());
-        ChkJoyLock = Add(page, new CheckBox());
-        ChkJoyDiag = Add(page, new CheckBox());
-        SldJoyDead = Add(page, new Slider());
+        ChkJoyLock = Label(Add(page, new CheckBox()), "Ui.ChkJoyLock");
+        ChkJoyDiag = Label(Add(page, new CheckBox()), "Ui.ChkJoyDiag");
+        ChkJoyDiag.Checked += ChkJoyDiag_Changed;
+        ChkJoyDiag.Unchecked += ChkJoyDiag_Changed;
+        SldJoyDead = Add(page, new Slider { Minimum = 0, Maximum = 60 });
         LblJoyDead = Add(page, new TextBlock());
-        SldJoySens = Add(page, new Slider());
+        SldJoySens = Add(page, new Slider { Minimum = 0.5, Maximum = 2 });
         LblJoySens = Add(page, new TextBlock());
 
         // Mode zones
-        PastilleZoneMode = Add(page, new ToggleButton());
-        ChkZoneMode = Add(page, new CheckBox());
+        PastilleZoneMode = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkZoneMode = Label(Add(page, new CheckBox()), "Ui.ChkZoneMode");
         // Zone mode subscribes to both Checked and Unchecked with one handler so that unchecking
         // also updates the options panel. A ToggleButton raises no single combined event for both
         // changes.
@@ -368,65 +372,65 @@ public partial class MainWindow : Window
         // Zone profile, zone count, dwell and lock controls all live inside PnlZoneOptions, so
         // showing or hiding that panel affects them as a group.
         PnlZoneOptions = Add(page, new StackPanel());
-        CmbZoneProfile = Add(PnlZoneOptions, new ComboBox());
+        CmbZoneProfile = Items(Add(PnlZoneOptions, new ComboBox()), "Ui.Profile.", "Arrows", "ZQSD", "WASD", "Custom");
         CmbZoneProfile.SelectionChanged += CmbZoneProfile_SelectionChanged;
-        CmbZoneCount = Add(PnlZoneOptions, new ComboBox());
+        CmbZoneCount = Items(Add(PnlZoneOptions, new ComboBox()), null, "4", "8");
         CmbZoneCount.SelectionChanged += CmbZoneCount_Changed;
-        ChkDwellMode = Add(PnlZoneOptions, new CheckBox());
+        ChkDwellMode = Label(Add(PnlZoneOptions, new CheckBox()), "Ui.ChkDwellMode");
         ChkDwellMode.Checked += ChkDwellMode_Changed;
         ChkDwellMode.Unchecked += ChkDwellMode_Changed;
         // The dwell delay slider and its label are nested in their own panel, inside the zone
         // options, so they can be hidden separately from the other zone options.
         PnlDwellDelay = Add(PnlZoneOptions, new StackPanel());
-        SldDwellDelay = Add(PnlDwellDelay, new Slider());
+        SldDwellDelay = Add(PnlDwellDelay, new Slider { Minimum = 0.5, Maximum = 5, Value = 1.0 });
         SldDwellDelay.ValueChanged += SldDwellDelay_Changed;
         LblDwellDelay = Add(PnlDwellDelay, new TextBlock());
-        ChkLockMode = Add(PnlZoneOptions, new CheckBox());
+        ChkLockMode = Label(Add(PnlZoneOptions, new CheckBox()), "Ui.ChkLockMode");
         ChkLockMode.Checked += ChkLockMode_Changed;
         ChkLockMode.Unchecked += ChkLockMode_Changed;
 
         // Survol du palet
-        PastillePuckDwell = Add(page, new ToggleButton());
-        ChkPuckDwell = Add(page, new CheckBox());
+        PastillePuckDwell = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkPuckDwell = Label(Add(page, new CheckBox()), "Ui.ChkPuckDwell");
         ChkPuckDwell.Checked += ChkPuckDwell_Changed;
         ChkPuckDwell.Unchecked += ChkPuckDwell_Changed;
         // The puck dwell delay controls follow the same nested-panel pattern, separate from the
         // zone options.
         PnlPuckDwellDelay = Add(page, new StackPanel());
-        SldPuckDwellDelay = Add(PnlPuckDwellDelay, new Slider());
+        SldPuckDwellDelay = Add(PnlPuckDwellDelay, new Slider { Minimum = 0.5, Maximum = 5, Value = 1.0 });
         SldPuckDwellDelay.ValueChanged += SldPuckDwellDelay_Changed;
         LblPuckDwellDelay = Add(PnlPuckDwellDelay, new TextBlock());
-        PastillePuckClickGrab = Add(page, new ToggleButton());
-        ChkPuckClickGrab = Add(page, new CheckBox());
+        PastillePuckClickGrab = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkPuckClickGrab = Label(Add(page, new CheckBox()), "Ui.ChkPuckClickGrab");
         ChkPuckClickGrab.Checked += ChkPuckClickGrab_Changed;
         ChkPuckClickGrab.Unchecked += ChkPuckClickGrab_Changed;
 
         // Joystick unique
-        PastilleSingleJoystick = Add(page, new ToggleButton());
-        ChkSingleJoystick = Add(page, new CheckBox());
+        PastilleSingleJoystick = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkSingleJoystick = Label(Add(page, new CheckBox()), "Ui.ChkSingleJoystick");
         ChkSingleJoystick.Checked += ChkSingleJoystick_Changed;
         ChkSingleJoystick.Unchecked += ChkSingleJoystick_Changed;
         // Both sets of single-joystick direction boxes and their apply button sit inside this
         // panel. The text boxes have no change handlers; their values are read only when
         // BtnApplySingleJoyMap is clicked.
         PnlSingleJoystickOptions = Add(page, new StackPanel());
-        CmbSingleLeftProfile = Add(PnlSingleJoystickOptions, new ComboBox());
+        CmbSingleLeftProfile = Items(Add(PnlSingleJoystickOptions, new ComboBox()), "Ui.Profile.", "Arrows", "ZQSD", "WASD");
         CmbSingleLeftProfile.SelectionChanged += CmbSingleLeftProfile_SelectionChanged;
         TxtSingleLeftUp = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleLeftDown = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleLeftLeft = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleLeftRight = Add(PnlSingleJoystickOptions, new TextBox());
-        CmbSingleRightProfile = Add(PnlSingleJoystickOptions, new ComboBox());
+        CmbSingleRightProfile = Items(Add(PnlSingleJoystickOptions, new ComboBox()), "Ui.Profile.", "Arrows", "ZQSD", "WASD");
         CmbSingleRightProfile.SelectionChanged += CmbSingleRightProfile_SelectionChanged;
         TxtSingleRightUp = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleRightDown = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleRightLeft = Add(PnlSingleJoystickOptions, new TextBox());
         TxtSingleRightRight = Add(PnlSingleJoystickOptions, new TextBox());
-        BtnApplySingleJoyMap = Add(PnlSingleJoystickOptions, new Button());
+        BtnApplySingleJoyMap = Label(Add(PnlSingleJoystickOptions, new Button()), "Ui.BtnApplySingleJoyMap");
         BtnApplySingleJoyMap.Click += BtnApplySingleJoyMap_Click;
 
         // Mapping clavier du joystick
-        CmbJoyProfile = Add(page, new ComboBox());
+        CmbJoyProfile = Items(Add(page, new ComboBox()), "Ui.Profile.", "Arrows", "ZQSD", "WASD", "Custom");
         CmbJoyProfile.SelectionChanged += CmbJoyProfile_SelectionChanged;
         // The four direction boxes have no handlers of their own. The mapping is taken from them
         // only when the apply button below is clicked.
@@ -434,12 +438,12 @@ public partial class MainWindow : Window
         TxtJoyDown = Add(page, new TextBox());
         TxtJoyLeft = Add(page, new TextBox());
         TxtJoyRight = Add(page, new TextBox());
-        BtnApplyJoyMap = Add(page, new Button());
+        BtnApplyJoyMap = Label(Add(page, new Button()), "Ui.BtnApplyJoyMap");
         BtnApplyJoyMap.Click += ApplyJoyMap_Click;
 
         // Avancé : apparence
-        TogJoyAdvanced = Add(page, new ToggleButton());
-        CmbPuckShape = Add(page, new ComboBox());
+        TogJoyAdvanced = Label(Add(page, new ToggleButton()), "Ui.TogJoyAdvanced");
+        CmbPuckShape = Items(Add(page, new ComboBox()), "Ui.Shape.", "Rounded", "Circle", "Square", "Octagon", "Hexagon", "Star", "Heart");
         CmbPuckShape.SelectionChanged += CmbPuckShape_SelectionChanged;
         Action(page, BtnPuckImagePick_Click);
         Action(page, BtnPuckImageClear_Click);
@@ -447,45 +451,45 @@ public partial class MainWindow : Window
         Action(page, BtnJoyImagePick_Click);
         Action(page, BtnJoyImageClear_Click);
         TxtJoyImageName = Add(page, new TextBlock());
-        ChkJoyGlyph = Add(page, new CheckBox());
+        ChkJoyGlyph = Label(Add(page, new CheckBox()), "Ui.ChkJoyGlyph");
         ChkJoyGlyph.Checked += ChkJoyGlyph_Changed;
         ChkJoyGlyph.Unchecked += ChkJoyGlyph_Changed;
     }
 
     private void BuildDpadTab()
     {
-        TabDPad = new TabItem();
+        TabDPad = Label(new TabItem(), "Ui.TabDPad");
         var page = Page(Tabs, TabDPad);
 
-        CmbDpadDirections = Add(page, new ComboBox());
+        CmbDpadDirections = Items(Add(page, new ComboBox()), null, "4", "8");
         CmbDpadDirections.SelectionChanged += CmbDpadDirections_SelectionChanged;
-        CmbDpadProfile = Add(page, new ComboBox());
+        CmbDpadProfile = Items(Add(page, new ComboBox()), "Ui.Profile.", "Arrows", "ZQSD", "WASD", "Custom");
         CmbDpadProfile.SelectionChanged += CmbDpadProfile_SelectionChanged;
-        PastilleDpadSize = Add(page, new ToggleButton());
-        SldDpadSize = Add(page, new Slider());
+        PastilleDpadSize = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldDpadSize = Add(page, new Slider { Minimum = 48, Maximum = 320 });
         SldDpadSize.ValueChanged += SldDpadSize_ValueChanged;
-        PastilleDpadOpacity = Add(page, new ToggleButton());
-        SldDpadOpacity = Add(page, new Slider());
+        PastilleDpadOpacity = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldDpadOpacity = Add(page, new Slider { Minimum = 0.2, Maximum = 1 });
         SldDpadOpacity.ValueChanged += SldDpadOpacity_ValueChanged;
-        TogDpadVisible = Add(page, new ToggleButton());
+        TogDpadVisible = Label(Add(page, new ToggleButton()), "Ui.TogDpadVisible");
         // Unlike most toggles in this window, the D-pad visibility, lock, maintain and turbo
         // toggles use separate Checked and Unchecked handlers, so each state change runs its own
         // method.
         TogDpadVisible.Checked += TogDpadVisible_Checked;
         TogDpadVisible.Unchecked += TogDpadVisible_Unchecked;
-        ChkDpadLocked = Add(page, new CheckBox());
+        ChkDpadLocked = Label(Add(page, new CheckBox()), "Ui.ChkDpadLocked");
         ChkDpadLocked.Checked += ChkDpadLocked_Checked;
         ChkDpadLocked.Unchecked += ChkDpadLocked_Unchecked;
-        PastilleDpadMaintain = Add(page, new ToggleButton());
-        ChkDpadMaintain = Add(page, new CheckBox());
+        PastilleDpadMaintain = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkDpadMaintain = Label(Add(page, new CheckBox()), "Ui.ChkDpadMaintain");
         ChkDpadMaintain.Checked += ChkDpadMaintain_Checked;
         ChkDpadMaintain.Unchecked += ChkDpadMaintain_Unchecked;
-        PastilleDpadTurbo = Add(page, new ToggleButton());
-        ChkDpadTurbo = Add(page, new CheckBox());
+        PastilleDpadTurbo = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkDpadTurbo = Label(Add(page, new CheckBox()), "Ui.ChkDpadTurbo");
         ChkDpadTurbo.Checked += ChkDpadTurbo_Checked;
         ChkDpadTurbo.Unchecked += ChkDpadTurbo_Unchecked;
-        PastilleDpadDwell = Add(page, new ToggleButton());
-        ChkDpadDwell = Add(page, new CheckBox());
+        PastilleDpadDwell = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkDpadDwell = Label(Add(page, new CheckBox()), "Ui.ChkDpadDwell");
         // D-pad dwell goes back to one shared handler for both states, like the other dwell
         // options.
         ChkDpadDwell.Checked += ChkDpadDwell_Changed;
@@ -493,41 +497,41 @@ public partial class MainWindow : Window
         // The D-pad dwell delay slider and label sit in their own panel so they can be hidden as a
         // unit.
         PnlDpadDwellDelay = Add(page, new StackPanel());
-        SldDpadDwellDelay = Add(PnlDpadDwellDelay, new Slider());
+        SldDpadDwellDelay = Add(PnlDpadDwellDelay, new Slider { Minimum = 0.5, Maximum = 5, Value = 1.0 });
         SldDpadDwellDelay.ValueChanged += SldDpadDwellDelay_ValueChanged;
         LblDpadDwellDelay = Add(PnlDpadDwellDelay, new TextBlock());
     }
 
     private void BuildButtonsTab()
     {
-        TabButtons = new TabItem();
+        TabButtons = Label(new TabItem(), "Ui.TabButtons");
         var page = Page(Tabs, TabButtons);
 
         CmbButtonCount = Add(page, new ComboBox());
         Action(page, AddButton_Click);
         Action(page, RemoveButton_Click);
         CmbButtonTarget = Add(page, new ComboBox());
-        PastilleSize = Add(page, new ToggleButton());
-        SldBtnSize = Add(page, new Slider());
-        PastilleOpacity = Add(page, new ToggleButton());
-        SldBtnOpacity = Add(page, new Slider());
-        TogBtnVisible = Add(page, new ToggleButton());
-        ChkBtnLock = Add(page, new CheckBox());
-        ChkShowButtonNumbers = Add(page, new CheckBox());
-        PastilleMaintain = Add(page, new ToggleButton());
-        ChkBtnMaintain = Add(page, new CheckBox());
-        PastilleTurbo = Add(page, new ToggleButton());
-        ChkBtnTurbo = Add(page, new CheckBox());
-        SldTurboHz = Add(page, new Slider());
+        PastilleSize = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldBtnSize = Add(page, new Slider { Minimum = 24, Maximum = 320 });
+        PastilleOpacity = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        SldBtnOpacity = Add(page, new Slider { Minimum = 0.05, Maximum = 1 });
+        TogBtnVisible = Label(Add(page, new ToggleButton()), "Ui.TogBtnVisible");
+        ChkBtnLock = Label(Add(page, new CheckBox()), "Ui.ChkBtnLock");
+        ChkShowButtonNumbers = Label(Add(page, new CheckBox()), "Ui.ChkShowButtonNumbers");
+        PastilleMaintain = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkBtnMaintain = Label(Add(page, new CheckBox()), "Ui.ChkBtnMaintain");
+        PastilleTurbo = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkBtnTurbo = Label(Add(page, new CheckBox()), "Ui.ChkBtnTurbo");
+        SldTurboHz = Add(page, new Slider { Minimum = 2, Maximum = 30, Value = 12 });
         LblTurboHz = Add(page, new TextBlock());
-        PastilleSurvol = Add(page, new ToggleButton());
-        ChkBtnDwell = Add(page, new CheckBox());
+        PastilleSurvol = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkBtnDwell = Label(Add(page, new CheckBox()), "Ui.ChkBtnDwell");
         ChkBtnDwell.Checked += ChkBtnDwell_Changed;
         ChkBtnDwell.Unchecked += ChkBtnDwell_Changed;
         // The button dwell delay uses the same nested panel pattern as the joystick and D-pad
         // dwell settings.
         PnlBtnDwellDelay = Add(page, new StackPanel());
-        SldBtnDwellDelay = Add(PnlBtnDwellDelay, new Slider());
+        SldBtnDwellDelay = Add(PnlBtnDwellDelay, new Slider { Minimum = 0.5, Maximum = 5, Value = 1.0 });
         SldBtnDwellDelay.ValueChanged += SldBtnDwellDelay_Changed;
         LblBtnDwellDelay = Add(PnlBtnDwellDelay, new TextBlock());
 
@@ -537,19 +541,19 @@ public partial class MainWindow : Window
         // The left-click mapping is saved only by this button. The key combo and the Ctrl, Alt,
         // Shift and Win boxes below it carry no handlers of their own.
         Action(page, SaveButtonMapping_Click);
-        ChkMapCtrl = Add(page, new CheckBox());
-        ChkMapAlt = Add(page, new CheckBox());
-        ChkMapShift = Add(page, new CheckBox());
-        ChkMapWin = Add(page, new CheckBox());
+        ChkMapCtrl = Label(Add(page, new CheckBox()), "Ui.ChkMapCtrl");
+        ChkMapAlt = Label(Add(page, new CheckBox()), "Ui.ChkMapAlt");
+        ChkMapShift = Label(Add(page, new CheckBox()), "Ui.ChkMapShift");
+        ChkMapWin = Label(Add(page, new CheckBox()), "Ui.ChkMapWin");
         CmbKeyCatalogRight = Add(page, new ComboBox());
         CmbKeyCatalogRight.SelectionChanged += CmbKeyCatalogRight_SelectionChanged;
         // The right-click mapping mirrors the left one, with its own catalogue, modifiers and save
         // button.
         Action(page, SaveButtonRightMapping_Click);
-        ChkMapCtrlRight = Add(page, new CheckBox());
-        ChkMapAltRight = Add(page, new CheckBox());
-        ChkMapShiftRight = Add(page, new CheckBox());
-        ChkMapWinRight = Add(page, new CheckBox());
+        ChkMapCtrlRight = Label(Add(page, new CheckBox()), "Ui.ChkMapCtrlRight");
+        ChkMapAltRight = Label(Add(page, new CheckBox()), "Ui.ChkMapAltRight");
+        ChkMapShiftRight = Label(Add(page, new CheckBox()), "Ui.ChkMapShiftRight");
+        ChkMapWinRight = Label(Add(page, new CheckBox()), "Ui.ChkMapWinRight");
 
         // Mapping manette
         CmbPadCatalog = Add(page, new ComboBox());
@@ -560,17 +564,17 @@ public partial class MainWindow : Window
         Action(page, SavePadRightMapping_Click);
 
         // Macros
-        TogBtnMacro = Add(page, new ToggleButton());
+        TogBtnMacro = Label(Add(page, new ToggleButton()), "Ui.TogBtnMacro");
         Action(page, BtnMacroLocate_Click);
         TxtMacroEditing = Add(page, new TextBlock());
-        CmbMacroTarget = Add(page, new ComboBox());
+        CmbMacroTarget = Items(Add(page, new ComboBox()), "Lbl.MacroTarget", "Left", "Right");
         CmbMacroTarget.SelectionChanged += CmbMacroTarget_Changed;
         LstMacroSteps = Add(page, new ListBox());
         LstMacroSteps.SelectionChanged += LstMacroSteps_SelectionChanged;
-        ChkMacroCtrl = Add(page, new CheckBox());
-        ChkMacroAlt = Add(page, new CheckBox());
-        ChkMacroShift = Add(page, new CheckBox());
-        ChkMacroWin = Add(page, new CheckBox());
+        ChkMacroCtrl = Label(Add(page, new CheckBox()), "Ui.ChkMacroCtrl");
+        ChkMacroAlt = Label(Add(page, new CheckBox()), "Ui.ChkMacroAlt");
+        ChkMacroShift = Label(Add(page, new CheckBox()), "Ui.ChkMacroShift");
+        ChkMacroWin = Label(Add(page, new CheckBox()), "Ui.ChkMacroWin");
         CmbMacroKey = Add(page, new ComboBox());
         Action(page, BtnMacroAddKey_Click);
         CmbMacroPad = Add(page, new ComboBox());
@@ -578,41 +582,41 @@ public partial class MainWindow : Window
         // Hold and pause sliders and the move up, move down and remove buttons are grouped in
         // PnlMacroStepEdit, which holds the controls that act on one step.
         PnlMacroStepEdit = Add(page, new StackPanel());
-        SldMacroHold = Add(PnlMacroStepEdit, new Slider());
+        SldMacroHold = Add(PnlMacroStepEdit, new Slider { Minimum = 10, Maximum = 2000 });
         // Hold and pause are pushed through ValueChanged on every slider move, unlike the key
         // mappings, which wait for a save button.
         SldMacroHold.ValueChanged += SldMacroHold_Changed;
         LblMacroHold = Add(PnlMacroStepEdit, new TextBlock());
-        SldMacroPause = Add(PnlMacroStepEdit, new Slider());
+        SldMacroPause = Add(PnlMacroStepEdit, new Slider { Minimum = 0, Maximum = 3000 });
         SldMacroPause.ValueChanged += SldMacroPause_Changed;
         LblMacroPause = Add(PnlMacroStepEdit, new TextBlock());
         Action(PnlMacroStepEdit, BtnMacroUp_Click);
         Action(PnlMacroStepEdit, BtnMacroDown_Click);
         Action(PnlMacroStepEdit, BtnMacroRemove_Click);
-        ChkMacroRepeat = Add(page, new CheckBox());
+        ChkMacroRepeat = Label(Add(page, new CheckBox()), "Ui.ChkMacroRepeat");
         // The macro repeat option uses one handler for both states.
         ChkMacroRepeat.Checked += ChkMacroRepeat_Changed;
         ChkMacroRepeat.Unchecked += ChkMacroRepeat_Changed;
         Action(page, BtnMacroClear_Click);
 
         // Avancé : apparence
-        TogBtnAdvanced = Add(page, new ToggleButton());
-        CmbBtnShape = Add(page, new ComboBox());
+        TogBtnAdvanced = Label(Add(page, new ToggleButton()), "Ui.TogBtnAdvanced");
+        CmbBtnShape = Items(Add(page, new ComboBox()), "Ui.Shape.", "Rounded", "Circle", "Square", "Octagon", "Hexagon", "Star", "Heart");
         CmbBtnShape.SelectionChanged += CmbBtnShape_SelectionChanged;
         Action(page, BtnBtnImagePick_Click);
         Action(page, BtnBtnImageClear_Click);
         TxtBtnImageName = Add(page, new TextBlock());
         // The recenter and highlight buttons are kept in fields, unlike the other Action buttons,
         // so code elsewhere can reach them by name.
-        BtnRecenterBtn = Add(page, new Button());
+        BtnRecenterBtn = Label(Add(page, new Button()), "Ui.BtnRecenterBtn");
         BtnRecenterBtn.Click += RecenterBtn_Click;
-        BtnHighlightAll = Add(page, new Button());
+        BtnHighlightAll = Label(Add(page, new Button()), "Ui.BtnHighlightAll");
         BtnHighlightAll.Click += HighlightAll_Click;
     }
 
     private void BuildProfilesTab()
     {
-        TabProfiles = new TabItem();
+        TabProfiles = Label(new TabItem(), "Ui.TabProfiles");
         var page = Page(Tabs, TabProfiles);
 
         TxtProfileName = Add(page, new TextBox());
@@ -624,7 +628,7 @@ public partial class MainWindow : Window
         Action(page, BtnProfileOpenFolder_Click);
         TxtActiveProfile = Add(page, new TextBlock());
         TxtProfileStatus = Add(page, new TextBlock());
-        TogProfileSharing = Add(page, new ToggleButton());
+        TogProfileSharing = Label(Add(page, new ToggleButton()), "Ui.TogProfileSharing");
         Action(page, BtnProfileExport_Click);
         Action(page, BtnProfileImport_Click);
         Action(page, BtnProfileDuplicate_Click);
@@ -635,51 +639,51 @@ public partial class MainWindow : Window
 
     private void BuildOutputsTab()
     {
-        TabOutputs = new TabItem();
+        TabOutputs = Label(new TabItem(), "Ui.TabOutputs");
         var page = Page(Tabs, TabOutputs);
 
         // The output controls are only created here. None of their events are wired in this
         // method.
         TxtEffectiveOutput = Add(page, new TextBlock());
-        PastilleOutputMode = Add(page, new ToggleButton());
-        CmbOutputMode = Add(page, new ComboBox());
-        PastilleAutoFollow = Add(page, new ToggleButton());
-        ChkAutoFollow = Add(page, new CheckBox());
-        CmbFallback = Add(page, new ComboBox());
+        PastilleOutputMode = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        CmbOutputMode = Items(Add(page, new ComboBox()), "Output.", "Keyboard", "Mouse", "XInput");
+        PastilleAutoFollow = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkAutoFollow = Label(Add(page, new CheckBox()), "Ui.ChkAutoFollow");
+        CmbFallback = Items(Add(page, new ComboBox()), "Output.", "Keyboard", "Mouse");
         TxtViGEmStatus = Add(page, new TextBlock());
-        BtnRefreshViGEm = Add(page, new Button());
-        BtnOpenDependencies = Add(page, new Button());
+        BtnRefreshViGEm = Label(Add(page, new Button()), "Ui.BtnRefreshViGEm");
+        BtnOpenDependencies = Label(Add(page, new Button()), "Ui.BtnOpenDependencies");
         TxtPadStatus = Add(page, new TextBlock());
-        BtnPadConnect = Add(page, new Button());
-        BtnPadDisconnect = Add(page, new Button());
-        BtnPadTestA = Add(page, new Button());
-        BtnPadTestB = Add(page, new Button());
+        BtnPadConnect = Label(Add(page, new Button()), "Ui.BtnPadConnect");
+        BtnPadDisconnect = Label(Add(page, new Button()), "Ui.BtnPadDisconnect");
+        BtnPadTestA = Label(Add(page, new Button()), "Ui.BtnPadTestA");
+        BtnPadTestB = Label(Add(page, new Button()), "Ui.BtnPadTestB");
     }
 
     private void BuildWebcamTab()
     {
-        TabWebcam = new TabItem();
+        TabWebcam = Label(new TabItem(), "Ui.TabWebcam");
         var page = Page(Tabs, TabWebcam);
 
-        PastilleWebcam = Add(page, new ToggleButton());
-        ChkWebcamEnabled = Add(page, new CheckBox());
+        PastilleWebcam = Label(Add(page, new ToggleButton()), "Ui.Pastille");
+        ChkWebcamEnabled = Label(Add(page, new CheckBox()), "Ui.ChkWebcamEnabled");
         // Enabling the webcam uses one handler for both states, so turning it off runs the same
         // method as turning it on.
         ChkWebcamEnabled.Checked += ChkWebcamEnabled_Changed;
         ChkWebcamEnabled.Unchecked += ChkWebcamEnabled_Changed;
-        CmbWebcamIndex = Add(page, new ComboBox());
+        CmbWebcamIndex = Items(Add(page, new ComboBox()), null, "0", "1", "2", "3");
         CmbWebcamIndex.SelectionChanged += CmbWebcamIndex_Changed;
         TxtWebcamStatus = Add(page, new TextBlock());
         ImgWebcamPreview = Add(page, new Image());
         PbWebcamMotion = Add(page, new ProgressBar());
-        DotWebcamTrigger = Add(page, new Ellipse());
+        DotWebcamTrigger = Add(page, new Ellipse { Width = 16, Height = 16, Fill = new SolidColorBrush(Color.FromRgb(0x66, 0x66, 0x66)) });
 
         // Zones
         LstWebZones = Add(page, new ListBox());
         LstWebZones.SelectionChanged += LstWebZones_Changed;
-        BtnWebZoneAdd = Add(page, new Button());
+        BtnWebZoneAdd = Label(Add(page, new Button()), "Ui.BtnWebZoneAdd");
         BtnWebZoneAdd.Click += BtnWebZoneAdd_Click;
-        BtnWebZoneRemove = Add(page, new Button());
+        BtnWebZoneRemove = Label(Add(page, new Button()), "Ui.BtnWebZoneRemove");
         BtnWebZoneRemove.Click += BtnWebZoneRemove_Click;
         TxtWebZoneName = Add(page, new TextBox());
         // The zone name is committed on LostFocus and through KeyDown, not on every keystroke, so
@@ -687,37 +691,37 @@ public partial class MainWindow : Window
         TxtWebZoneName.LostFocus += TxtWebZoneName_Changed;
         TxtWebZoneName.KeyDown += TxtWebZoneName_KeyDown;
 
-        SldWebZoneX = Add(page, new Slider());
+        SldWebZoneX = Add(page, new Slider { Minimum = 0, Maximum = 1 });
         // The X, Y, W and H sliders share one handler, so that handler has to read all four values
         // rather than rely on which slider changed.
         SldWebZoneX.ValueChanged += WebcamZone_Changed;
         // Each slider is paired with a numeric box created right after it, which commits through
         // the shared numeric handlers.
         TxtWebZoneX = NumericBox(page);
-        SldWebZoneY = Add(page, new Slider());
+        SldWebZoneY = Add(page, new Slider { Minimum = 0, Maximum = 1 });
         SldWebZoneY.ValueChanged += WebcamZone_Changed;
         TxtWebZoneY = NumericBox(page);
-        SldWebZoneW = Add(page, new Slider());
+        SldWebZoneW = Add(page, new Slider { Minimum = 0.05, Maximum = 1 });
         SldWebZoneW.ValueChanged += WebcamZone_Changed;
         TxtWebZoneW = NumericBox(page);
-        SldWebZoneH = Add(page, new Slider());
+        SldWebZoneH = Add(page, new Slider { Minimum = 0.05, Maximum = 1 });
         SldWebZoneH.ValueChanged += WebcamZone_Changed;
         TxtWebZoneH = NumericBox(page);
 
-        SldWebSensitivity = Add(page, new Slider());
+        SldWebSensitivity = Add(page, new Slider { Minimum = 1, Maximum = 100 });
         // Sensitivity and cooldown each have their own slider handler, separate from the zone
         // geometry handler.
         SldWebSensitivity.ValueChanged += WebcamSensitivity_Changed;
         TxtWebSensitivity = NumericBox(page);
-        SldWebCooldown = Add(page, new Slider());
+        SldWebCooldown = Add(page, new Slider { Minimum = 200, Maximum = 2500 });
         SldWebCooldown.ValueChanged += WebcamCooldown_Changed;
         TxtWebCooldown = NumericBox(page);
 
         // Action déclenchée
-        CmbWebActionType = Add(page, new ComboBox());
+        CmbWebActionType = Items(Add(page, new ComboBox()), "Ui.WebAction.", "mouse", "key");
         // The action type, mouse action and key selectors each have their own handler.
         CmbWebActionType.SelectionChanged += CmbWebActionType_Changed;
-        CmbWebMouseAction = Add(page, new ComboBox());
+        CmbWebMouseAction = Items(Add(page, new ComboBox()), "Ui.WebMouse.", "left", "right", "middle", "double");
         CmbWebMouseAction.SelectionChanged += CmbWebMouseAction_Changed;
         CmbWebcamKey = Add(page, new ComboBox());
         CmbWebcamKey.SelectionChanged += CmbWebcamKey_Changed;
@@ -725,7 +729,7 @@ public partial class MainWindow : Window
 
     private void BuildAboutTab()
     {
-        TabAbout = new TabItem();
+        TabAbout = Label(new TabItem(), "Ui.TabAbout");
         var page = Page(Tabs, TabAbout);
 
         var links = Add(page, new TextBlock());
@@ -748,6 +752,33 @@ public partial class MainWindow : Window
         return element;
     }
 
+    /// <summary>
+    /// Shows a Localization/Strings resource key as the element's header, content or text, by
+    /// resource reference, so that a language change relabels it.
+    /// </summary>
+    private static T Label<T>(T element, string key) where T : FrameworkElement
+    {
+        element.SetResourceReference(element switch
+        {
+            HeaderedContentControl => HeaderedContentControl.HeaderProperty,
+            ContentControl => ContentControl.ContentProperty,
+            TextBlock => TextBlock.TextProperty,
+            _ => ToolTipProperty,
+        }, key);
+        return element;
+    }
+
+    /// <summary>
+    /// Adds one item per tag, in order; its text is the resource keyPrefix + tag, or the tag
+    /// itself when keyPrefix is null.
+    /// </summary>
+    private static ComboBox Items(ComboBox combo, string? keyPrefix, params string[] tags)
+    {
+        foreach (var tag in tags)
+            combo.Items.Add(keyPrefix == null ? new ComboBoxItem { Tag = tag, Content = tag } : Label(new ComboBoxItem { Tag = tag }, keyPrefix + tag));
+        return combo;
+    }
+
     private static StackPanel Page(TabControl tabs, TabItem tab)
     {
         var page = new StackPanel();
@@ -762,7 +793,7 @@ public partial class MainWindow : Window
 
     private static Button Action(Panel parent, RoutedEventHandler onClick)
     {
-        var button = Add(parent, new Button());
+        var button = Label(Add(parent, new Button()), "Ui.button");
         button.Click += onClick;
         return button;
     }

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using AccessibleGameControls.Control;
 using AccessibleGameControls.Services;
 using WinForms = System.Windows.Forms;
 using Velopack;
@@ -35,10 +34,10 @@ namespace AccessibleGameControls.Windows
                     default: return;
                 }
 
-                try { if (FindName("TxtJoyUp") is TextBox t1) t1.Text = up; } catch { }
-                try { if (FindName("TxtJoyDown") is TextBox t2) t2.Text = down; } catch { }
-                try { if (FindName("TxtJoyLeft") is TextBox t3) t3.Text = left; } catch { }
-                try { if (FindName("TxtJoyRight") is TextBox t4) t4.Text = right; } catch { }
+                try { if (TxtJoyUp is TextBox t1) t1.Text = up; } catch { }
+                try { if (TxtJoyDown is TextBox t2) t2.Text = down; } catch { }
+                try { if (TxtJoyLeft is TextBox t3) t3.Text = left; } catch { }
+                try { if (TxtJoyRight is TextBox t4) t4.Text = right; } catch { }
             }
             catch (Exception ex) { Logger.Error(ex, "MainWindow handler failed"); }
         }

@@ -98,7 +98,7 @@ namespace AccessibleGameControls.Windows
                 if (string.IsNullOrWhiteSpace(tag)) return;
                 SelectedTheme = tag;
                 // Applique en live dès la sélection
-                ThemeService.Apply(tag, applyWindow: false);
+                ThemeService.Apply(tag, forceReload: false);
             }
             catch (Exception ex) { Logger.Error(ex, "Welcome: live theme change failed"); }
         }
