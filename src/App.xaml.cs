@@ -32,8 +32,9 @@ public partial class App : Application
         {
             try
             {
-                // Startup handlers run before the main window from StartupUri is shown, so
-                // shutting down here keeps the duplicate copy from opening a window.
+                // Startup handlers run before the main window from StartupUri is created, so
+                // clearing it and shutting down here keeps the duplicate copy from opening a window.
+                StartupUri = null;
                 Shutdown();
             }
             catch
