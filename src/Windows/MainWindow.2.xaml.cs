@@ -236,9 +236,9 @@ namespace AccessibleGameControls.Windows
                                 System.Threading.Tasks.Task.Run(async () =>
                                 {
                                     try { await LicenseService.ValidateAsync(); } catch { }
-                                    // The validation runs on a pool thread, so the UI refresh is
-                                    // marshalled back to the dispatcher thread.
-                                    try { Dispatcher.Invoke(UpdateLicenseUI); } catch { }
+                                    // The validation runs on a pool thread, so the refresh from the
+                                    // local status is marshalled back to the dispatcher thread.
+                                    try { Dispatcher.Invoke(InitializeLicenseFromLocal); } catch { }
                                 });
                             }
                             // Runs on every culture change, whether or not a key exists.
@@ -370,6 +370,7 @@ namespace AccessibleGameControls.Windows
                             // Visibility is forced on so newly added buttons appear at once. A
                             // null toggle is treated as visible.
                             _overlay.ApplyButtonVisibility(TogBtnVisible == null || TogBtnVisible.IsChecked != false);
+                            ApplyLicenseOverlayVisibility();
 
                             // An immediate save rather than a debounced one, since the count
                             // defines which button slots exist.

@@ -99,6 +99,7 @@ public partial class MainWindow : Window
             // Each overlay call has its own empty catch, so one failing element does not stop the
             // others from being hidden.
             try { _overlay.ApplyJoystickVisibility("Both", false); } catch { }
+            try { _overlay.SingleJoystick.Visibility = Visibility.Collapsed; } catch { }
         }
         try
         {
@@ -133,6 +134,7 @@ public partial class MainWindow : Window
             // SetTabNoLock.
             UpdateLicenseUI();
             ApplyLicenseToTabs();
+            ApplyLicenseOverlayVisibility();
         }
         catch (Exception ex)
         {
@@ -635,8 +637,9 @@ public partial class MainWindow : Window
         // Apply license gating for allowed modules when showing overlay
         ApplyLicenseOverlayVisibility();
         // Setting the toggle can fire its handler, which may run ApplyButtonChanges after the
-        // licence gating above.
+        // licence gating above, so the gating is applied again.
         if (TogBtnVisible != null) TogBtnVisible.IsChecked = true;
+        ApplyLicenseOverlayVisibility();
     }
 
     private void BtnHideOverlay_Click(object sender, RoutedEventArgs e)

@@ -170,6 +170,7 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
         
             SettingsStore.Save(_cfg);
             RefreshButtonCombos();
+            ApplyLicenseOverlayVisibility();
         
             try
             {
@@ -197,6 +198,7 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
             if (_overlay != null) HookOverlayEvents();
             if (TogBtnVisible != null) TogBtnVisible.IsChecked = true;
             _overlay?.ApplyButtonVisibility(true);
+            ApplyLicenseOverlayVisibility();
         
         SettingsStore.Save(_cfg);
             RefreshButtonCombos();

@@ -86,6 +86,7 @@ public partial class MainWindow
         ApplySettingsToUI();
         ApplyUIFromSettings();
         ApplySettingsToOverlay();
+        ApplyLicenseOverlayVisibility();
         SettingsStore.Save(_cfg);
         if (TxtProfileName != null) TxtProfileName.Text = name;
         SelectProfileInList(name);
@@ -352,12 +353,12 @@ public partial class MainWindow
                     if (string.IsNullOrWhiteSpace(local.Item2))
                         return;
                     // Validation runs on the thread pool so the UI thread is not blocked during
-                    // the network call. The label update is marshalled back with
-                    // Dispatcher.Invoke.
+                    // the network call. The refresh from the local status is marshalled back
+                    // with Dispatcher.Invoke.
                     await System.Threading.Tasks.Task.Run(async () =>
                     {
                         try { await LicenseService.ValidateAsync(); } catch { }
-                        try { Dispatcher.Invoke(UpdateLicenseUI); } catch { }
+                        try { Dispatcher.Invoke(InitializeLicenseFromLocal); } catch { }
                     });
                 }
                 catch { }
@@ -674,6 +675,7 @@ public partial class MainWindow
             try { _overlay.LeftJoystick.UpdatePuckGlyph(); _overlay.RightJoystick.UpdatePuckGlyph(); } catch { }
             // Normaliser après hooks/Positions
             try { NormalizeInitialJoystickPositions(); } catch { }
+            ApplyLicenseOverlayVisibility();
         }
         catch { _overlay = null; }
     }
