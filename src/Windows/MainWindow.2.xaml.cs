@@ -507,6 +507,7 @@ namespace AccessibleGameControls.Windows
             ReloadSelectedButtonUI();
             InitJoystickSlidersFromConfig();
             RestoreZoneModeUI();
+            RestoreWebcamUI();
             RestoreSingleJoystickProfileUI();
             if (ChkSingleJoystick != null) ChkSingleJoystick.IsChecked = _cfg.SingleJoystickMode;
             SelectByTag(CmbJoystickTarget, _cfg.JoystickTarget);

@@ -587,7 +587,7 @@ namespace AccessibleGameControls.Windows
             return _cfg.WebcamZones[_webZoneIndex];
         }
 
-        /// <summary>Restore webcam zone UI from _cfg (called from ApplySettingsToOverlay).</summary>
+        /// <summary>Restore webcam zone UI from _cfg (called at start-up and from ApplySettingsToOverlay).</summary>
         private void RestoreWebcamUI()
         {
             GarantirUneZoneWebcam();
