@@ -545,9 +545,8 @@ namespace AccessibleGameControls.Windows
 
         /// <summary>
         /// Sorts by Tag (untagged buttons sort as 9999). If the first button after sorting has no
-        /// int Tag, it re-sorts by Name instead. Callers using this method and callers using
-        /// ButtonByIndex or child-order loops may therefore pick different buttons for the same
-        /// index.
+        /// int Tag, it re-sorts by Name instead. Tags follow child order (SyncButtonIndices), so
+        /// this picks the same button as ButtonByIndex and the child-order loops.
         /// </summary>
         private VirtualButtonControl GetButtonByIndex(int index)
         {
