@@ -634,10 +634,8 @@ public partial class MainWindow : Window
         _overlay.SetBlockClicksEnabled(_cfg.BlockClicksOverOverlay);
         _overlay.SetAggressiveBlock(_cfg.AggressiveBlockClicks);
         _overlay.SetShowButtonNumbers(_cfg.ShowButtonNumbers);
-        // Apply license gating for allowed modules when showing overlay
-        ApplyLicenseOverlayVisibility();
-        // Setting the toggle can fire its handler, which may run ApplyButtonChanges after the
-        // licence gating above, so the gating is applied again.
+        // Setting the toggle can fire its handler, which may run ApplyButtonChanges, so the
+        // licence gating for allowed modules comes last.
         if (TogBtnVisible != null) TogBtnVisible.IsChecked = true;
         ApplyLicenseOverlayVisibility();
     }
