@@ -15,6 +15,7 @@ public partial class App : Application
     private AppSettings _settings = new();
     private static Mutex? _singleInstanceMutex;
     private TrayService? _tray;
+    private bool _isDuplicateCopy;
     public App()
     {
         // Velopack must run before anything else touches the app directory.
@@ -30,11 +31,11 @@ public partial class App : Application
         _singleInstanceMutex = new Mutex(true, "Global\\AccessibleGameControls_1C9A3F1B-4C3F-47DE-AB7E-6C7F8B8CD7F2", out bool createdNew);
         if (!createdNew)
         {
+            // OnStartup opens the main window only in the first copy, so the duplicate copy
+            // shuts down here without building a window.
+            _isDuplicateCopy = true;
             try
             {
-                // Startup handlers run before the main window from StartupUri is created, so
-                // clearing it and shutting down here keeps the duplicate copy from opening a window.
-                StartupUri = null;
                 Shutdown();
             }
             catch
@@ -187,6 +188,9 @@ public partial class App : Application
         // If this run comes from a Velopack update, tell the user what just happened
         // once the app is idle.
         _ = Dispatcher.BeginInvoke(new Action(UpdateNotifier.AnnounceIfJustUpdated), DispatcherPriority.ApplicationIdle);
+
+        // The first copy opens its main window once the theme is in place.
+        if (!_isDuplicateCopy) new MainWindow().Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -212,6 +216,8 @@ public partial class App : Application
         {
             Logger.Error(ex, LocalizationService.Get("Msg.Unhandled"));
         }
+        // The tray icon is removed with the program.
+        try { _tray?.Dispose(); } catch (Exception ex) { Logger.Error(ex, LocalizationService.Get("Msg.Unhandled")); }
 
         base.OnExit(e);
     }

@@ -209,6 +209,13 @@ namespace AccessibleGameControls.Windows
                 try { _webcam?.Dispose(); _webcam = null; } catch { }
                 SaveWindowPlacement();
             };
+            // Closing the window ends the program as Quit does, so OnExit still saves and removes
+            // the mouse hook.
+            Closed += (_, __) =>
+            {
+                try { _overlay?.Close(); } catch { }
+                Application.Current?.Shutdown();
+            };
 
             // Language / Theme hooks
             if (CmbLanguage != null)

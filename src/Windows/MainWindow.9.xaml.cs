@@ -793,7 +793,7 @@ public partial class MainWindow : Window
 
     private static Button Action(Panel parent, RoutedEventHandler onClick)
     {
-        var button = Label(Add(parent, new Button()), "Ui.button");
+        var button = Label(Add(parent, new Button()), "Ui." + onClick.Method.Name);
         button.Click += onClick;
         return button;
     }

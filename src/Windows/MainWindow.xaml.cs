@@ -82,8 +82,6 @@ namespace AccessibleGameControls.Windows
                         if (CmbOutputMode.SelectedItem is System.Windows.Controls.ComboBoxItem cbi &&
                             cbi.Tag is string tag)
                         {
-                            // This writes only the configured mode; the label is not refreshed
-                            // here, so with auto-follow on the shown output can stay unchanged.
                             _cfg.OutputMode = tag switch
                             {
                                 "Keyboard" => OutputMode.Keyboard,
@@ -91,6 +89,7 @@ namespace AccessibleGameControls.Windows
                                 _ => OutputMode.XInput
                             };
                             SettingsStore.SaveDebounced(_cfg);
+                            UpdateEffectiveOutput();
                         }
                     };
                 }
