@@ -510,14 +510,17 @@ namespace AccessibleGameControls.Windows
 
         private void RestoreSavedSettingsToUI()
         {
+            // The target comes first: the zone and puck options below apply to it.
+            SelectByTag(CmbJoystickTarget, _cfg.JoystickTarget);
             ApplySettingsToUI();
+            RefreshButtonCombos();
             ReloadSelectedButtonUI();
+            RefreshMacroUI();
             InitJoystickSlidersFromConfig();
             RestoreZoneModeUI();
             RestoreWebcamUI();
             RestoreSingleJoystickProfileUI();
             if (ChkSingleJoystick != null) ChkSingleJoystick.IsChecked = _cfg.SingleJoystickMode;
-            SelectByTag(CmbJoystickTarget, _cfg.JoystickTarget);
             // The saved mapping fills the direction boxes; choosing the profile here must not
             // rewrite it from the boxes.
             CmbJoyProfile.SelectionChanged -= CmbJoyProfile_SelectionChanged;

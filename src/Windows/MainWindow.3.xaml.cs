@@ -269,12 +269,13 @@ public partial class MainWindow : Window
     private void ChkJoyDiag_Changed(object sender, RoutedEventArgs e)
     {
         if (_suspendOverlayUpdates) return;
-        // Like the dead zone and sensitivity, diagonals are one setting for both joysticks.
+        // Like the dead zone and sensitivity, diagonals are one setting for every joystick.
         bool diag = ChkJoyDiag.IsChecked == true;
         _cfg.LeftJoystick.Mapping.AllowDiagonals = diag;
         _cfg.RightJoystick.Mapping.AllowDiagonals = diag;
         EnsureOverlayExists();
         try { _overlay?.ApplyJoystickMapping("Left", _cfg.LeftJoystick.Mapping); _overlay?.ApplyJoystickMapping("Right", _cfg.RightJoystick.Mapping); } catch { }
+        try { if (_overlay?.SingleJoystick != null) _overlay.SingleJoystick.AllowDiagonals = diag; } catch { }
         Services.SettingsStore.SaveDebounced(_cfg);
     }
 
@@ -301,8 +302,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Zone mode also persists the Visible flag per target; the non-zone branch below applies
-        // visibility to the overlay but writes only size, opacity and lock.
+        // Both branches persist size, opacity, lock and the Visible flag per target.
         if (_cfg.ZoneMode)
         {
             string t = LegacyTargetString(CurrentJoystickTargetEnum());
@@ -340,9 +340,10 @@ public partial class MainWindow : Window
 
         Services.JoystickTarget target = CurrentJoystickTargetEnum();
         string legacyTarget = LegacyTargetString(target);
+        bool visible = TogJoyVisible.IsChecked == true;
         _overlay.ApplyJoystickSize(legacyTarget, SldJoySize.Value);
         _overlay.ApplyJoystickOpacity(legacyTarget, SldJoyOpacity.Value);
-        _overlay.ApplyJoystickVisibility(legacyTarget, TogJoyVisible.IsChecked == true);
+        _overlay.ApplyJoystickVisibility(legacyTarget, visible);
         _overlay.ApplyJoystickLock(legacyTarget, locked);
 
         // Save config
@@ -351,17 +352,19 @@ public partial class MainWindow : Window
             _cfg.LeftJoystick.Size = SldJoySize.Value;
             _cfg.LeftJoystick.Opacity = SldJoyOpacity.Value;
             _cfg.LeftJoystick.Locked = locked;
+            _cfg.LeftJoystick.Visible = visible;
         }
         else if (target == Services.JoystickTarget.Right)
         {
             _cfg.RightJoystick.Size = SldJoySize.Value;
             _cfg.RightJoystick.Opacity = SldJoyOpacity.Value;
             _cfg.RightJoystick.Locked = locked;
+            _cfg.RightJoystick.Visible = visible;
         }
         else
         {
-            _cfg.LeftJoystick.Size = SldJoySize.Value; _cfg.LeftJoystick.Opacity = SldJoyOpacity.Value; _cfg.LeftJoystick.Locked = locked;
-            _cfg.RightJoystick.Size = SldJoySize.Value; _cfg.RightJoystick.Opacity = SldJoyOpacity.Value; _cfg.RightJoystick.Locked = locked;
+            _cfg.LeftJoystick.Size = SldJoySize.Value; _cfg.LeftJoystick.Opacity = SldJoyOpacity.Value; _cfg.LeftJoystick.Locked = locked; _cfg.LeftJoystick.Visible = visible;
+            _cfg.RightJoystick.Size = SldJoySize.Value; _cfg.RightJoystick.Opacity = SldJoyOpacity.Value; _cfg.RightJoystick.Locked = locked; _cfg.RightJoystick.Visible = visible;
         }
         Services.SettingsStore.Save(_cfg);
     }
@@ -622,9 +625,8 @@ public partial class MainWindow : Window
         _overlay.Show();
         _overlay.Topmost = true;
         _overlay.Activate();
-        // Ensure JOY Visible toggle matches stored config before applying visuals
-        SyncJoyVisibleToggleFromConfig();
-        ApplyJoystickChanges();
+        // The joysticks come from the saved settings (ApplySettingsToOverlay below), not from
+        // the sliders, so Show overlay leaves every saved joystick value as it is.
         ApplyButtonChanges();
         ApplyButtonFunction();
         // Rattrapage: apply every setting to the overlay.

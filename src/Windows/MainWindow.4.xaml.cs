@@ -158,6 +158,9 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
                 bc.Opacity = 0.6; // opacité par défaut
                 bc.Locked = false; // déverrouillé par défaut
                 bc.Visible = true; // visible par défaut
+                // The overlay centres the new button; its config takes that place.
+                var added = _overlay?.AllButtons().ElementAtOrDefault(_cfg.ButtonCount - 1);
+                if (added != null) (bc.Left, bc.Top) = added.GetPosition();
             }
             catch { }
         
@@ -687,6 +690,10 @@ SettingsStore.Save(_cfg);
                 !string.Equals(target, "Right", StringComparison.OrdinalIgnoreCase))
                 target = "Both";
             _overlay.RecenterJoystick(target);
+            // The recentred places are saved as a drag saves them.
+            if (TargetsLeft(target)) (_cfg.LeftJoystick.Left, _cfg.LeftJoystick.Top) = _overlay.LeftJoystick.GetPosition();
+            if (TargetsRight(target)) (_cfg.RightJoystick.Left, _cfg.RightJoystick.Top) = _overlay.RightJoystick.GetPosition();
+            SettingsStore.Save(_cfg);
         }
 
         private void RecenterBtn_Click(object? sender, RoutedEventArgs e)
@@ -707,9 +714,21 @@ SettingsStore.Save(_cfg);
                 if (parts.Length == 2 && int.TryParse(parts[1], out var n))
                     idx = n;
                 _overlay.RecenterButton(idx);
+                SaveRecenteredButton(idx);
                 return;
             }
             _overlay.RecenterButton(1);
+            SaveRecenteredButton(1);
+        }
+
+        // Saves a recentred button's place as a drag saves it.
+        private void SaveRecenteredButton(int idx)
+        {
+            var btn = _overlay?.AllButtons().ElementAtOrDefault(idx - 1);
+            if (btn == null) return;
+            EnsureButtonsSize(idx);
+            (_cfg.Buttons[idx - 1].Left, _cfg.Buttons[idx - 1].Top) = btn.GetPosition();
+            SettingsStore.Save(_cfg);
         }
     }
 }

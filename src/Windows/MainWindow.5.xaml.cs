@@ -317,6 +317,7 @@ namespace AccessibleGameControls.Windows
                 try { b.SetBackgroundImage(ImageStore.GetFullPath(bc.ImageFile)); } catch { }
                 idx++;
             }
+            _overlayHasSettings = true;
         }
 
         private void LeftJoystickApply()
@@ -613,6 +614,8 @@ namespace AccessibleGameControls.Windows
 
             if (ChkWebcamEnabled != null)
                 ChkWebcamEnabled.IsChecked = _cfg.WebcamSwitchEnabled;
+            // A running service watches the restored zones.
+            PousserZonesVersService();
         }
 
         private void ChkWebcamEnabled_Changed(object sender, RoutedEventArgs e)

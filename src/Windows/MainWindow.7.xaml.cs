@@ -156,10 +156,10 @@ public partial class MainWindow
                 _overlay.SetSingleJoystickSize(_cfg.LeftJoystick.Size); _overlay.SetSingleJoystickOpacity(_cfg.SingleJoystick.Opacity);
                 _overlay.SetSingleJoystickLock(_cfg.SingleJoystick.Locked);
                 _overlay.SetSingleJoystickPosition(_cfg.SingleJoystick.Left, _cfg.SingleJoystick.Top);
-                // Restore joystick deadzone and sensitivity from LeftJoystick mapping if available
+                // Restore joystick deadzone, sensitivity and diagonals from LeftJoystick mapping if available
                 try
                 {
-                    // Deadzone and sensitivity are copied only when a left mapping exists;
+                    // Deadzone, sensitivity and diagonals are copied only when a left mapping exists;
                     // otherwise the single joystick keeps its current values.
                     if (_overlay != null && _overlay.SingleJoystick is not null)
                     {
@@ -167,6 +167,7 @@ public partial class MainWindow
                         {
                             _overlay.SingleJoystick.Deadzone = _cfg.LeftJoystick.Mapping.Deadzone;
                             _overlay.SingleJoystick.Sensitivity = _cfg.LeftJoystick.Mapping.Sensitivity;
+                            _overlay.SingleJoystick.AllowDiagonals = _cfg.LeftJoystick.Mapping.AllowDiagonals;
                         }
                     }
                 }
@@ -380,8 +381,9 @@ public partial class MainWindow
     {
         try
         {
-            // Without an overlay nothing is copied, and the config keeps its last stored values.
-            if (_overlay == null) return;
+            // Without an overlay that has been given the settings (Show overlay, a profile load)
+            // nothing is copied, and the config keeps its last stored values.
+            if (_overlay == null || !_overlayHasSettings) return;
             // Gauche (couvre le mode catalogue aussi)
             try { var (l, t) = _overlay.LeftJoystick.GetPosition(); _cfg.LeftJoystick.Left = l; _cfg.LeftJoystick.Top = t; _cfg.LeftJoystick.Size = _overlay.LeftJoystick.Width; _cfg.LeftJoystick.Opacity = _overlay.LeftJoystick.Opacity; _cfg.LeftJoystick.Visible = _overlay.LeftJoystick.Visibility == Visibility.Visible; _cfg.LeftJoystick.Locked = _overlay.LeftJoystick.IsLocked; } catch { }
             // Single cross joystick (if active)

@@ -83,8 +83,9 @@ public partial class MainWindow
         // the current settings, in that order.
         _cfg = loaded;
         EnsureOverlayExists();
-        ApplySettingsToUI();
+        RestoreSavedSettingsToUI();
         ApplyUIFromSettings();
+        ApplyOutputsUiFromSettings_Ext();
         ApplySettingsToOverlay();
         ApplyLicenseOverlayVisibility();
         SettingsStore.Save(_cfg);

@@ -148,7 +148,9 @@ public partial class MainWindow
     {
         if (CmbKeyCatalog == null) return;
         // The left list is required, while the right, macro and webcam lists may be missing, so
-        // they are cleared and filled with null checks.
+        // they are cleared and filled with null checks. The webcam handlers are held meanwhile,
+        // so refilling never writes a key into the current zone.
+        _webLoading = true;
         CmbKeyCatalog.Items.Clear();
         CmbKeyCatalogRight?.Items.Clear();
         CmbMacroKey?.Items.Clear();
@@ -232,6 +234,9 @@ public partial class MainWindow
             CmbMacroKey?.Items.Add(new ComboBoxItem { Content = e.Display, Tag = e.KeyName });
             CmbWebcamKey?.Items.Add(new ComboBoxItem { Content = e.Display, Tag = e.KeyName });
         }
+        _webLoading = false;
+        // The current zone's saved key is shown again in the refilled list.
+        if (CmbWebcamKey != null) ChargerZoneDansControles();
 
         // Toujours inclure les entrées manettes
         PopulatePadCatalog();

@@ -40,6 +40,8 @@ namespace AccessibleGameControls.Windows
         private bool _themeAppliedOnLoad;
         private bool _suspendOverlayUpdates;
         private OverlayWindow _overlay;
+        // Set once ApplySettingsToOverlay has given the overlay every saved setting.
+        private bool _overlayHasSettings;
         private DispatcherTimer _licenseTimer;
         private bool _macroUiUpdating;
         private WebcamSwitchService _webcam;
