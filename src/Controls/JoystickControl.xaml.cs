@@ -819,6 +819,8 @@ namespace AccessibleGameControls.Controls
             StopDwell();
             StopDwellCenter();
             ReleaseAllZoneKeys();
+            // Moving back into the released sector activates it again.
+            _hoveredZoneIndex = -1;
         }
 
         // Dwell on center button → release
@@ -855,9 +857,10 @@ namespace AccessibleGameControls.Controls
             _dwellCenterTimer.Tick += (_, __) =>
             {
                 StopDwellCenter();
-                // Dwelling on the center clears the zone keys and the direction lock, the same as
-                // clicking it.
+                // Dwelling on the center clears the zone keys, the direction lock and the hovered
+                // sector, the same as clicking it.
                 ReleaseAllZoneKeys();
+                _hoveredZoneIndex = -1;
             };
             _dwellCenterTimer.Start();
         }

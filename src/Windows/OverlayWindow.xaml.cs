@@ -112,8 +112,11 @@ namespace AccessibleGameControls.Windows
             if (TargetsLeft(target)) LeftJoystick.ShowGlyph = visible;
             if (TargetsRight(target)) RightJoystick.ShowGlyph = visible;
         }
+        // Buttons added later (SetButtonCount) follow the last setting.
+        private bool _showButtonNumbers = true;
         public void SetShowButtonNumbers(bool show)
         {
+            _showButtonNumbers = show;
             try { foreach (var b in AllButtons()) b.ShowIndex = show; } catch { }
         }
 
@@ -593,7 +596,7 @@ namespace AccessibleGameControls.Windows
                         Height = 80,
                         Opacity = 0.60,
                         VirtualKeyName = "A",
-                        ShowIndex = true
+                        ShowIndex = _showButtonNumbers
                     };
                     // The button is not yet measured, so centering uses its explicit 80x80 size.
                     var center = GetPrimaryCenteredPoint(btn);
@@ -882,10 +885,12 @@ namespace AccessibleGameControls.Windows
             double minSize = (fe is JoystickControl) ? minJoy : minBtn;
             double maxSize = (fe is JoystickControl) ? maxJoy : maxBtn;
 
-            // Width and Height NaN compare false on both sides, so Min returns maxSize and Max
-            // leaves it there. An element with no explicit size ends up at the maximum.
+            // A Width or Height left unset (NaN) stays unset, since Min and Max return NaN; the
+            // edges below then use the control's actual size.
             fe.Width = Math.Max(minSize, Math.Min(maxSize, fe.Width));
             fe.Height = Math.Max(minSize, Math.Min(maxSize, fe.Height));
+            double width = double.IsNaN(fe.Width) ? fe.ActualWidth : fe.Width;
+            double height = double.IsNaN(fe.Height) ? fe.ActualHeight : fe.Height;
             if (fe.Opacity < 0.2) fe.Opacity = 0.2;
             if (fe.Opacity > 1.0) fe.Opacity = 1.0;
 
@@ -900,8 +905,8 @@ namespace AccessibleGameControls.Windows
             if (double.IsNaN(left)) left = 0;
             if (double.IsNaN(top)) top = 0;
 
-            double right = left + fe.Width;
-            double bottom = top + fe.Height;
+            double right = left + width;
+            double bottom = top + height;
 
             double margin = 8.0;
 
@@ -909,12 +914,12 @@ namespace AccessibleGameControls.Windows
 
             // When the control is wider than the bounds allow, the left margin wins over the right
             // one.
-            if (right > bounds.right - margin) left = Math.Max(bounds.left + margin, bounds.right - margin - fe.Width);
+            if (right > bounds.right - margin) left = Math.Max(bounds.left + margin, bounds.right - margin - width);
 
             if (top < bounds.top + margin) top = bounds.top + margin;
 
             // The same rule applies vertically: the top margin wins over the bottom one.
-            if (bottom > bounds.bottom - margin) top = Math.Max(bounds.top + margin, bounds.bottom - margin - fe.Height);
+            if (bottom > bounds.bottom - margin) top = Math.Max(bounds.top + margin, bounds.bottom - margin - height);
 
             Canvas.SetLeft(fe, left);
             Canvas.SetTop(fe, top);
