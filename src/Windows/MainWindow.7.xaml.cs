@@ -134,7 +134,12 @@ public partial class MainWindow
             // The toggle shows on when at least one joystick is visible. For example, left hidden
             // and right visible gives checked.
             bool anyVisible = _cfg.LeftJoystick.Visible || _cfg.RightJoystick.Visible;
-            TogJoyVisible.IsChecked = anyVisible;
+            // Only the toggle follows the config: its handler must not write the sliders and
+            // this value back into the joysticks.
+            bool savedSuspend = _suspendOverlayUpdates;
+            _suspendOverlayUpdates = true;
+            try { TogJoyVisible.IsChecked = anyVisible; }
+            finally { _suspendOverlayUpdates = savedSuspend; }
         }
         catch { }
     }
