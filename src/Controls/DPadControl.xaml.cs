@@ -17,12 +17,13 @@ public partial class DPadControl : UserControl
     public DPadControl()
     {
         // Attach runs before InitializeComponent and only stores delegates here. Exceptions from
-        // PositionChanged subscribers are swallowed so a failing handler cannot break the drag.
+        // PositionChanged subscribers are logged and swallowed so a failing handler cannot break
+        // the drag.
         AccessibleGameControls.Helpers.OverlayDragHelper.Attach(this,
             () => IsLocked,
             () => { var pos = GetPosition(); return new System.Windows.Point(pos.left, pos.top); },
             pt => SetPosition(pt.X, pt.Y),
-            () => { try { PositionChanged?.Invoke(this, EventArgs.Empty); } catch { } });
+            () => { try { PositionChanged?.Invoke(this, EventArgs.Empty); } catch (Exception ex) { Logger.Error(ex, LocalizationService.Get("Msg.Unhandled")); } });
         InitializeComponent();
         Loaded += DPadControl_Loaded;
         // Lock only the main cross buttons (up/down/left/right)

@@ -828,7 +828,9 @@ namespace AccessibleGameControls.Controls
         {
             // Same filter as the zones: only while the overlay is locked.
             if (!IsLocked) return;
-            if (DwellMode) StartDwellCenter();
+            // A zone dwell still pending is dropped, and the sector it was for is forgotten so
+            // that moving back into it starts its dwell again.
+            if (DwellMode) { StopDwell(); _hoveredZoneIndex = -1; StartDwellCenter(); }
         }
 
         private void ZoneCenterBtn_MouseLeave(object sender, MouseEventArgs e)

@@ -44,7 +44,7 @@ namespace AccessibleGameControls.Services
 
                 // The installer is not awaited, so startup continues while the driver may still be
                 // installing; a Connect made right away can still fail.
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
                 Logger.Info("Pilote ViGEmBus : installation lancée (elle se termine en arrière-plan).");
             }
             catch (Win32Exception wex)

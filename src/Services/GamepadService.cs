@@ -70,9 +70,9 @@ namespace AccessibleGameControls.Services
                 _tAxis = _asm.GetType("Nefarius.ViGEm.Client.Targets.Xbox360.Xbox360Axis")
                     ?? _asm.GetTypes().FirstOrDefault(t => t.FullName?.Contains("Xbox360Axis") == true);
 
-                // Optional: when it is not found, SetDPad falls back to pressing the Up, Down,
-                // Left and Right buttons.
-                _tDpad = _asm.GetTypes().FirstOrDefault(t => t.FullName?.Contains("DPadDirection") == true);
+                // Optional: when it is not found, or the types cannot all be listed, SetDPad falls
+                // back to pressing the Up, Down, Left and Right buttons.
+                try { _tDpad = _asm.GetTypes().FirstOrDefault(t => t.FullName?.Contains("DPadDirection") == true); } catch { _tDpad = null; }
 
                 _tSlider = _asm.GetType("Nefarius.ViGEm.Client.Targets.Xbox360.Xbox360Slider")
                     ?? _asm.GetTypes().FirstOrDefault(t => t.FullName?.Contains("Xbox360Slider") == true);

@@ -171,7 +171,8 @@ namespace AccessibleGameControls.Services;
         {
             try
             {
-                var path = Path.Combine(ProfilesDir, name + ".json");
+                // The same cleaned name that SaveProfile wrote under.
+                var path = Path.Combine(ProfilesDir, SanitizeProfileName(name) + ".json");
                 if (!File.Exists(path)) return null;
                 var json = File.ReadAllText(path);
                 var cfg = JsonSerializer.Deserialize<AppSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -192,7 +193,8 @@ namespace AccessibleGameControls.Services;
         {
             try
             {
-                var path = Path.Combine(ProfilesDir, name + ".json");
+                // The same cleaned name that SaveProfile wrote under.
+                var path = Path.Combine(ProfilesDir, SanitizeProfileName(name) + ".json");
                 if (File.Exists(path)) File.Delete(path);
             }
             catch (Exception ex)

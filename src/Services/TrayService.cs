@@ -18,6 +18,7 @@ namespace AccessibleGameControls.Services;
         private readonly Action<string>? _changeLanguage;
         private readonly Action<string>? _loadProfile;
         private readonly Func<string?>? _getActiveProfile;
+        private readonly EventHandler _onCultureChanged;
 
         private static string L(string key, string fallback)
         {
@@ -107,14 +108,14 @@ namespace AccessibleGameControls.Services;
 
             // After the culture changes, rebuild the tray menu (tray texts are NOT
             // themselves LocalizationSource-bound, so they must be refreshed manually).
-            LocalizationService.CultureChanged += (_, __) =>
+            _onCultureChanged = (_, __) =>
             {
-                try { RefreshContent(); } catch { }
                 // The CultureChanged event can be fired from a non-UI thread (XAML markup
                 // post-reload). Always rebuild on the UI dispatcher to avoid
                 // "The calling thread cannot access this object because a different thread owns it".
                 try { System.Windows.Application.Current?.Dispatcher?.BeginInvoke(new Action(RefreshContent), DispatcherPriority.ApplicationIdle); } catch { }
             };
+            LocalizationService.CultureChanged += _onCultureChanged;
 
             _icon = new NotifyIcon
             {
@@ -223,7 +224,10 @@ namespace AccessibleGameControls.Services;
                 itemQuit.Click += (_, __) => _quit();
                 menu.Items.Add(itemQuit);
 
+                // The menu it replaces is disposed with its items.
+                var previous = _icon.ContextMenuStrip;
                 _icon.ContextMenuStrip = menu;
+                previous?.Dispose();
             }
             catch (Exception ex)
             {
@@ -233,6 +237,7 @@ namespace AccessibleGameControls.Services;
 
         public void Dispose()
         {
+            LocalizationService.CultureChanged -= _onCultureChanged;
             try { _icon.Visible = false; } catch (Exception ex) { Logger.Error(ex, LocalizationService.Get("Msg.Unhandled")); }
             try { _icon.Dispose();       } catch (Exception ex) { Logger.Error(ex, LocalizationService.Get("Msg.Unhandled")); }
         }

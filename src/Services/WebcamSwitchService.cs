@@ -72,12 +72,14 @@ public sealed class WebcamSwitchService : IDisposable
     public void Start()
     {
         // Start is ignored while running; a second call neither opens another camera nor creates
-        // another loop.
+        // another loop. A loop that Stop left in a camera read is waited for before the new one
+        // opens the camera.
         if (_running) return;
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
         _running = true;
-        _loop = Task.Run(() => Boucle(token), token);
+        _loop = (_loop ?? Task.CompletedTask).ContinueWith(_ => Boucle(token), token, TaskContinuationOptions.LazyCancellation, TaskScheduler.Default);
     }
 
     public void Stop()
@@ -85,7 +87,7 @@ public sealed class WebcamSwitchService : IDisposable
         if (!_running) return;
         try { _cts?.Cancel(); } catch { }
         // Waits at most 1.5 s; if the loop is still stuck in a camera read, _running is cleared
-        // anyway.
+        // anyway, and that cancelled loop leaves the flag alone when it ends.
         try { _loop?.Wait(1500); } catch { }
         _running = false;
 
@@ -113,7 +115,7 @@ public sealed class WebcamSwitchService : IDisposable
             if (!cap.IsOpened())
             {
                 StatusChanged?.Invoke("Caméra introuvable. Vérifiez qu'aucune autre application ne l'utilise.");
-                _running = false;
+                if (!token.IsCancellationRequested) _running = false;
                 return;
             }
 
@@ -218,7 +220,7 @@ public sealed class WebcamSwitchService : IDisposable
                     // BMP keeps encoding cheap per frame. Handlers are invoked on this background
                     // thread, not the UI thread.
                     Cv2.ImEncode(".bmp", frame, out var bytes);
-                    PreviewReady(bytes);
+                    PreviewReady?.Invoke(bytes);
                 }
             }
         }
@@ -232,8 +234,8 @@ public sealed class WebcamSwitchService : IDisposable
             try { cap?.Release(); } catch { }
             try { cap?.Dispose(); } catch { }
             // Cleared on every exit path so IsRunning reflects a loop that died from an error or a
-            // missing camera.
-            _running = false;
+            // missing camera; after a Stop the flag belongs to Stop and to the next Start.
+            if (!token.IsCancellationRequested) _running = false;
         }
     }
 

@@ -353,9 +353,13 @@ namespace AccessibleGameControls.Windows
             {
                 CmbButtonCount.SelectionChanged += (_, __) =>
                 {
-                    // Count changes are ignored until an overlay exists, and they are not written
-                    // to _cfg in that case.
-                    if (_overlay == null) return;
+                    // Until an overlay exists the count is only stored; EnsureOverlayExists applies it.
+                    if (_overlay == null)
+                    {
+                        if (CmbButtonCount.SelectedItem is ComboBoxItem picked && int.TryParse(picked.Content?.ToString(), out var count) && count != _cfg.ButtonCount)
+                        { _cfg.ButtonCount = count; EnsureButtonsSize(count); SettingsStore.Save(_cfg); RefreshButtonCombos(); }
+                        return;
+                    }
 
                     if (CmbButtonCount.SelectedItem is ComboBoxItem item)
                     {

@@ -139,8 +139,9 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
         private void AddButton_Click(object? sender, RoutedEventArgs e)
         {
             EnsureOverlayExists();
-            // The count is capped at 25; clicking Add at the cap still resets the last button's
-            // defaults below.
+            // The count is capped at 25; clicking Add at the cap adds no button, so the last
+            // one keeps its settings below.
+            bool adding = _cfg.ButtonCount < 25;
             _cfg.ButtonCount = Math.Min(25, _cfg.ButtonCount + 1);
             _overlay?.SetButtonCount(_cfg.ButtonCount);
             if (TogBtnVisible != null) TogBtnVisible.IsChecked = true;
@@ -151,7 +152,7 @@ private async void Activate_Click(object sender, RoutedEventArgs e)
             _overlay?.Activate();
         // The list must hold at least ButtonCount entries before the last one is indexed below.
         EnsureButtonsSize(_cfg.ButtonCount);
-            try
+            if (adding) try
             {
                 var bc = _cfg.Buttons[_cfg.ButtonCount - 1];
                 bc.Size = 80;      // taille par défaut

@@ -142,7 +142,7 @@ public partial class MainWindow
             // CreateDirectory does nothing if the folder already exists, so Explorer is always
             // given a folder that exists.
             Directory.CreateDirectory(SettingsStore.ProfilesDir);
-            System.Diagnostics.Process.Start("explorer.exe", SettingsStore.ProfilesDir);
+            System.Diagnostics.Process.Start("explorer.exe", SettingsStore.ProfilesDir)?.Dispose();
         }
         catch (Exception ex)
         {

@@ -92,8 +92,7 @@ public partial class MainWindow
         var comp = "/AccessibleGameControls;component/Themes/";
         var uri = comp + "Dark.xaml";
 
-        // Matching below uses the trimmed key, but the HighContrast branch compares the untrimmed
-        // themeName, so " HighContrast" with spaces only gets Dark.
+        // Matching below uses the trimmed key.
         var key = themeName?.Trim() ?? "Dark";
 
         // Thèmes clairs
@@ -123,7 +122,7 @@ public partial class MainWindow
                  string.Equals(key, "Bleu",  StringComparison.OrdinalIgnoreCase))                uri = comp + "Bleu.xaml";
         else if (string.Equals(key, "Red",   StringComparison.OrdinalIgnoreCase) ||
                  string.Equals(key, "Rouge", StringComparison.OrdinalIgnoreCase))                uri = comp + "Rouge.xaml";
-        else if (string.Equals(themeName, "HighContrast", StringComparison.OrdinalIgnoreCase))
+        else if (string.Equals(key, "HighContrast", StringComparison.OrdinalIgnoreCase))
         {
             uri = comp + "HighContrast.xaml";
         }

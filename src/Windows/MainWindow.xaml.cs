@@ -59,13 +59,13 @@ namespace AccessibleGameControls.Windows
             );
 
             ApplyOutputsUiFromSettings_Ext();
-            WireOutputsUi_Ext();
             UpdateEffectiveOutput();
 
-            // The three calls above run on every invocation, but the event wiring below must run
+            // The two calls above run on every invocation, but the event wiring below must run
             // only once; subscribing again would fire each handler several times per click.
             if (_outputsUiInitDone) return;
             _outputsUiInitDone = true;
+            WireOutputsUi_Ext();
 
             try
             {
